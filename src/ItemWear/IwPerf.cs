@@ -381,7 +381,7 @@ namespace ItemWear
                 // The timers are taken off and running is cleared whenever the loop is left,
                 // including when the iterator is disposed before it finishes.
                 timing = false;
-                perf.UnpatchSelf();
+                perf.UnpatchAll(PerfHarmonyId);
                 running = false;
             }
             // At least 1, so the averages cannot divide by zero.

@@ -14,8 +14,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using LogLibrary;
-using Platform;
 using HarmonyLib;
 
 namespace ItemWearSystem

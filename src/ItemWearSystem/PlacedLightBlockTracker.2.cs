@@ -14,9 +14,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using HarmonyLib;
-using LogLibrary;
 using UnityEngine;
-using World = World;
 
 #endregion
 

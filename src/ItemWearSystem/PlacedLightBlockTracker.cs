@@ -1053,7 +1053,7 @@ namespace ItemWearSystem
             if (te != null && te.BatteryDepleted)
             {
                 te.BatteryDepleted = false;
-                te.SetModified();
+                te.setModified();
             }
 
             MarkEmptyDarkCell(pos, empty: false);
