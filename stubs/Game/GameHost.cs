@@ -360,7 +360,15 @@ public class XUiC_Radial
         }
         ItemValue iv = activatableItemPool[_commandIndex];
         iv.Activated = !iv.Activated;
-        xui.playerUI.entityPlayer.inventory.CallOnToolbeltChangedInternal();
+        Inventory inventory = xui.playerUI.entityPlayer.inventory;
+        // Switching the held item or one of its mods shows or hides the held model's light.
+        ItemValue held = inventory.holdingItemItemValue;
+        Transform light = GameUtils.FindDeepChild(inventory.HeldModel(), "lightSource");
+        if (light != null && (iv == held || Array.IndexOf(held.modifications, iv) >= 0))
+        {
+            light.gameObject.SetActive(iv.Activated);
+        }
+        inventory.CallOnToolbeltChangedInternal();
     }
 }
 

@@ -70,6 +70,9 @@ public class ItemClass : XMLData.Item.ItemData
             MaxUseTimes = int.Parse(Properties.GetString("DegradationBase"));
         }
         Properties.ParseBool("ShowQualityBar", ref ShowQualityBar);
+        bool alwaysActive = AlwaysActive.Value;
+        Properties.ParseBool("AlwaysActive", ref alwaysActive);
+        AlwaysActive = new DataItem<bool>(alwaysActive);
     }
 
     public static ItemClass GetItemClass(string _itemName, bool _caseInsensitive = false)
