@@ -415,8 +415,9 @@ namespace ItemWearSystem
                     var lantern = _deferredKillLantern[i];
                     var current = world.GetBlock(pos);
                     // Cells that no longer hold a placed fuel light, because they were broken or
-                    // already replaced, are skipped without error.
-                    if (!IsPlacedFuelLightBlock(current))
+                    // already replaced, and lanterns refuelled since the kill was queued are
+                    // skipped without error.
+                    if (!IsPlacedFuelLightBlock(current) || (lantern && !MustStayDarkAt(pos, current)))
                     {
                         continue;
                     }
