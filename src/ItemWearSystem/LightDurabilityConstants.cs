@@ -3,6 +3,7 @@
  * that hold flame visuals on held and remote player models, and the player cvars that the light
  * ticks write, listed so they can all be reset to 0 at once.
  */
+using System.Linq;
 using UnityEngine;
 
 namespace ItemWearSystem
@@ -37,13 +38,7 @@ namespace ItemWearSystem
         /// and so only has its effects switched off.
         /// </summary>
         internal static readonly string[] HeldFlameVisualTransformHints =
-        {
-            HandheldLightDurabilityPatch.CandleFirstPersonParticleName,
-            "Flames",
-            "flame",
-            "fire",
-            "lightSource"
-        };
+            FlameVisualRootNames.Concat(new[] { "lightSource" }).ToArray();
 
         /// <summary>
         /// Cvars of lights in the hand: the empty flag of each held kind and the burning-shaft lit
@@ -66,18 +61,6 @@ namespace ItemWearSystem
         /// per-second drain rate, which the next tick publishes again.
         /// </summary>
         internal static readonly string[] AllLightCvars =
-        {
-            "TorchOff",
-            "CandleOff",
-            "BurningShaftOff",
-            "HeldFlashlightOff",
-            "GunFlashlightOff",
-            "GunLaserOff",
-            "WatchLcdOff",
-            "BurningShaftLit",
-            "HelmetLightOff",
-            "NVGOff",
-            "$LightDrainPerSecond"
-        };
+            AllHeldLightCvars.Concat(new[] { "HelmetLightOff", "NVGOff", "$LightDrainPerSecond" }).ToArray();
     }
 }

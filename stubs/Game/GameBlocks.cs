@@ -51,20 +51,9 @@ public class Block
         return null;
     }
 
-    public static BlockValue GetBlockValue(string _blockName, bool _caseInsensitive = false)
-    {
-        Block b = GetBlockByName(_blockName, _caseInsensitive);
-        return b == null ? BlockValue.Air : new BlockValue((uint)b.blockID);
-    }
-
     public string GetBlockName()
     {
         return blockName;
-    }
-
-    public string GetLocalizedBlockName()
-    {
-        return Localization.Get(blockName);
     }
 
     public virtual bool HasBlockActivationCommands(WorldBase _world, BlockValue _blockValue, Vector3i _blockPos, EntityAlive _entityFocusing)

@@ -13,7 +13,7 @@ public class Entity : MonoBehaviour
     public int entityId;
     public World world;
 
-    /// <summary>The entity's model root: a child named "Model" of its own object.</summary>
+    /// <summary>The entity's model root: its own transform, under which parts and the held model hang.</summary>
     public Transform RootTransform
     {
         get { return transform; }
@@ -254,37 +254,13 @@ public class Inventory
 
     public int GetItemCount(ItemValue _itemValue)
     {
-        int n = 0;
-        foreach (ItemStack s in slots)
-        {
-            if (!s.IsEmpty() && s.itemValue.type == _itemValue.type)
-            {
-                n += s.count;
-            }
-        }
-        return n;
+        return ItemSlots.Count(slots, _itemValue);
     }
 
     /// <summary>Removes up to count items of that type; returns how many were removed.</summary>
     public int DecItem(ItemValue _itemValue, int _count, bool _ignoreModdedItems = false, IList<ItemStack> _removedItems = null)
     {
-        int left = _count;
-        for (int i = 0; i < slots.Length && left > 0; i++)
-        {
-            ItemStack s = slots[i];
-            if (s.IsEmpty() || s.itemValue.type != _itemValue.type)
-            {
-                continue;
-            }
-            int take = Math.Min(left, s.count);
-            s.count -= take;
-            left -= take;
-            if (s.count <= 0)
-            {
-                SetItem(i, ItemStack.Empty.Clone());
-            }
-        }
-        return _count - left;
+        return ItemSlots.Dec(slots, _itemValue, _count, SetItem);
     }
 
     public void CallOnToolbeltChangedInternal()
@@ -371,37 +347,13 @@ public class Bag
 
     public int GetItemCount(ItemValue _itemValue)
     {
-        int n = 0;
-        foreach (ItemStack s in items)
-        {
-            if (!s.IsEmpty() && s.itemValue.type == _itemValue.type)
-            {
-                n += s.count;
-            }
-        }
-        return n;
+        return ItemSlots.Count(items, _itemValue);
     }
 
     /// <summary>Removes up to count items of that type; returns how many were removed.</summary>
     public int DecItem(ItemValue _itemValue, int _count, bool _ignoreModdedItems = false, IList<ItemStack> _removedItems = null)
     {
-        int left = _count;
-        for (int i = 0; i < items.Length && left > 0; i++)
-        {
-            ItemStack s = items[i];
-            if (s.IsEmpty() || s.itemValue.type != _itemValue.type)
-            {
-                continue;
-            }
-            int take = Math.Min(left, s.count);
-            s.count -= take;
-            left -= take;
-            if (s.count <= 0)
-            {
-                items[i] = ItemStack.Empty.Clone();
-            }
-        }
-        return _count - left;
+        return ItemSlots.Dec(items, _itemValue, _count, SetSlot);
     }
 }
 
@@ -432,9 +384,43 @@ public class Equipment
     {
         slots[_idx] = _iv;
     }
+}
 
-    public ItemValue[] GetItems()
+/// <summary>Counting and removing items over a row of slots, for the toolbelt and the bag.</summary>
+internal static class ItemSlots
+{
+    internal static int Count(ItemStack[] _slots, ItemValue _itemValue)
     {
-        return slots;
+        int n = 0;
+        foreach (ItemStack s in _slots)
+        {
+            if (!s.IsEmpty() && s.itemValue.type == _itemValue.type)
+            {
+                n += s.count;
+            }
+        }
+        return n;
+    }
+
+    /// <summary>Takes up to count items of the type, slot by slot; an emptied slot gets an empty stack through set.</summary>
+    internal static int Dec(ItemStack[] _slots, ItemValue _itemValue, int _count, Action<int, ItemStack> _set)
+    {
+        int left = _count;
+        for (int i = 0; i < _slots.Length && left > 0; i++)
+        {
+            ItemStack s = _slots[i];
+            if (s.IsEmpty() || s.itemValue.type != _itemValue.type)
+            {
+                continue;
+            }
+            int take = Math.Min(left, s.count);
+            s.count -= take;
+            left -= take;
+            if (s.count <= 0)
+            {
+                _set(i, ItemStack.Empty.Clone());
+            }
+        }
+        return _count - left;
     }
 }

@@ -240,11 +240,6 @@ public class ItemValue
         get { return MaxUseTimes; }
     }
 
-    public bool HasModSlots
-    {
-        get { return modifications.Length > 0; }
-    }
-
     public ItemValue Clone()
     {
         ItemValue c = (ItemValue)MemberwiseClone();

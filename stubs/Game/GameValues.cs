@@ -145,22 +145,6 @@ public class BlockValueRef
 /// <summary>The host's seeded random source.</summary>
 public class GameRandom
 {
-    private readonly System.Random rnd;
-
-    public GameRandom(int _seed)
-    {
-        rnd = new System.Random(_seed);
-    }
-
-    public float RandomFloat
-    {
-        get { return (float)rnd.NextDouble(); }
-    }
-
-    public int RandomRange(int _min, int _maxExclusive)
-    {
-        return rnd.Next(_min, _maxExclusive);
-    }
 }
 
 /// <summary>Key/value properties read from the host's XML data.</summary>

@@ -58,11 +58,6 @@ public class World : WorldBase
         return chunk;
     }
 
-    public IEnumerable<Chunk> Chunks
-    {
-        get { return chunks.Values; }
-    }
-
     public override BlockValue GetBlock(Vector3i _pos)
     {
         return GetChunkFromWorldPos(_pos).GetBlock(toBlock(_pos));
@@ -263,10 +258,6 @@ public class BlockEntityData
     public BlockValue blockValue;
     public Vector3i pos;
     public Transform transform;
-    public bool bHasTransform
-    {
-        get { return transform != null; }
-    }
 
     public BlockEntityData(BlockValue _bv, Vector3i _pos)
     {
@@ -285,8 +276,6 @@ public enum TileEntityType
 /// <summary>Data attached to one block cell, saved with its chunk.</summary>
 public abstract class TileEntity
 {
-    private static readonly Dictionary<TileEntityType, Func<Chunk, TileEntity>> factory = new Dictionary<TileEntityType, Func<Chunk, TileEntity>>();
-
     public Chunk chunk;
     public Vector3i localChunkPos;
     /// <summary>Times the tile entity reported a change to be synced.</summary>
@@ -297,22 +286,10 @@ public abstract class TileEntity
         chunk = _chunk;
     }
 
-    /// <summary>Registers the host's own tile entity kinds.</summary>
-    public static void RegisterType(TileEntityType _type, Func<Chunk, TileEntity> _make)
-    {
-        factory[_type] = _make;
-    }
-
-    /// <summary>Makes the tile entity of the saved type and reads its data.</summary>
+    /// <summary>Makes the tile entity of a saved type and reads its data; the host itself saves no kind of its own.</summary>
     public static TileEntity InstantiateFromRead(PooledBinaryReader _br, Chunk _chunk, TileEntityType _type, StreamModeRead _eStreamMode)
     {
-        if (!factory.TryGetValue(_type, out Func<Chunk, TileEntity> make))
-        {
-            throw new InvalidDataException("Unknown tile entity type " + _type);
-        }
-        TileEntity te = make(_chunk);
-        te.read(_br, _eStreamMode);
-        return te;
+        throw new InvalidDataException("Unknown tile entity type " + _type);
     }
 
     public abstract TileEntityType GetTileEntityType();

@@ -189,9 +189,6 @@ namespace UnityEngine
         /// <summary>True from Play until the system is stopped and holds no particles.</summary>
         public bool isPlaying => playing;
 
-        /// <summary>True from Play until Stop.</summary>
-        public bool isEmitting => emitting;
-
         /// <summary>Number of live particles.</summary>
         public int particleCount => liveParticles;
 

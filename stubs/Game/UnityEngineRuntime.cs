@@ -223,14 +223,5 @@ namespace UnityEngine
                 }
             }
         }
-
-        /// <summary>Restarts the sequence from a seed, so rolls can be repeated.</summary>
-        public static void InitState(int seed)
-        {
-            lock (gate)
-            {
-                generator = new System.Random(seed);
-            }
-        }
     }
 }

@@ -20,15 +20,7 @@ namespace ItemWear.Tests
         private static Block LightBlock(Type kind, string name)
         {
             Block block = Block.Register((Block)Activator.CreateInstance(kind), name);
-            block.ModelFactory = pos =>
-            {
-                Transform root = new GameObject(name).transform;
-                Transform main = TestHost.Child(root, "MainLight");
-                main.gameObject.AddComponent<Light>();
-                main.gameObject.AddComponent<LightLOD>();
-                TestHost.Child(root, "Flames").gameObject.AddComponent<ParticleSystem>().Play();
-                return root;
-            };
+            block.ModelFactory = _ => TestHost.LitBlockModel(name);
             return block;
         }
 
@@ -167,7 +159,7 @@ namespace ItemWear.Tests
                 GameHost.Frame();
             }
             BlockTorchHeatMap.HeatTicks.Remove(torchCell);
-            wallTorch.UpdateTick(world, torchCell, world.GetBlock(torchCell), false, 0UL, new GameRandom(1));
+            wallTorch.UpdateTick(world, torchCell, world.GetBlock(torchCell), false, 0UL, new GameRandom());
             Assert.False(BlockTorchHeatMap.HeatTicks.ContainsKey(torchCell));
 
             GameHost.Frame();

@@ -26,20 +26,9 @@ namespace ItemWear.Tests
             {
                 block.Properties.SetValue(keyValues[i], keyValues[i + 1]);
             }
-            block.ModelFactory = _ => LitModel(block.blockName);
+            block.ModelFactory = _ => TestHost.LitBlockModel(block.blockName);
             ItemClass.Register(new ItemClassBlock(), block.blockName);
             return block;
-        }
-
-        /// <summary>A block model with a LightLOD light named MainLight and a playing flame.</summary>
-        private static Transform LitModel(string name)
-        {
-            Transform root = new GameObject(name).transform;
-            Transform main = TestHost.Child(root, "MainLight");
-            main.gameObject.AddComponent<Light>();
-            main.gameObject.AddComponent<LightLOD>();
-            TestHost.Child(root, "Flames").gameObject.AddComponent<ParticleSystem>().Play();
-            return root;
         }
 
         /// <summary>Holds the block's item with some uses spent and places the block with it.</summary>

@@ -43,7 +43,7 @@ namespace ItemWear.Tests
             return GameHost.SpawnPlayer<EntityPlayer>(GameManager.Instance.World, nextEntityId++);
         }
 
-        /// <summary>Registers an item class with a unique name made from the given one, and its properties.</summary>
+        /// <summary>Registers an item class under the name with its properties; each call gives a new class id.</summary>
         internal static ItemClass Item(string name, params string[] keyValues)
         {
             ItemClass ic = new ItemClass();
@@ -60,6 +60,17 @@ namespace ItemWear.Tests
             GameObject go = new GameObject(name);
             go.transform.SetParent(parent);
             return go.transform;
+        }
+
+        /// <summary>A block model with a LightLOD light named MainLight and a playing flame.</summary>
+        internal static Transform LitBlockModel(string name)
+        {
+            Transform root = new GameObject(name).transform;
+            Transform main = Child(root, "MainLight");
+            main.gameObject.AddComponent<Light>();
+            main.gameObject.AddComponent<LightLOD>();
+            Child(root, "Flames").gameObject.AddComponent<ParticleSystem>().Play();
+            return root;
         }
 
         /// <summary>Puts the item in toolbelt slot 0, holds it and gives it a model with a light and a flame.</summary>
