@@ -432,7 +432,7 @@ public abstract class ConsoleCmdAbstract
     public abstract void Execute(List<string> _params, CommandSenderInfo _senderInfo);
 }
 
-/// <summary>The console: output lines of the commands run.</summary>
+/// <summary>The console: output lines of the commands run, kept for whoever reads the console.</summary>
 public class SdtdConsole
 {
     public static SdtdConsole Instance = new SdtdConsole();
@@ -441,6 +441,5 @@ public class SdtdConsole
     public void Output(string _line)
     {
         Lines.Add(_line);
-        Console.WriteLine(_line);
     }
 }
