@@ -82,21 +82,13 @@ public static class GameUtils
         {
             return null;
         }
-        for (int i = 0; i < _parent.childCount; i++)
+        Transform hit = _name.IndexOf('/') >= 0 ? _parent.Find(_name) : null;
+        for (int i = 0; hit == null && i < _parent.childCount; i++)
         {
             Transform c = _parent.GetChild(i);
-            Transform hit = _name.IndexOf('/') >= 0 ? c.parent.Find(_name) : (c.name == _name ? c : null);
-            if (hit != null)
-            {
-                return hit;
-            }
-            hit = FindDeepChild(c, _name);
-            if (hit != null)
-            {
-                return hit;
-            }
+            hit = c.name == _name ? c : FindDeepChild(c, _name);
         }
-        return null;
+        return hit;
     }
 
     /// <summary>Like FindDeepChild, but only active objects are searched.</summary>
