@@ -170,12 +170,10 @@ public class BlockTorch : Block
 /// <summary>A block that shows particles while lit.</summary>
 public class BlockParticle : Block
 {
-    /// <summary>Cells whose flame particle is showing.</summary>
-    public static readonly HashSet<Vector3i> ParticlesShown = new HashSet<Vector3i>();
-
+    /// <summary>Starts the block's particle effect at the cell, kept by the game manager.</summary>
     public void checkParticles(WorldBase _world, Vector3i _blockPos, BlockValue _blockValue)
     {
-        ParticlesShown.Add(_blockPos);
+        ((World)_world).GetGameManager().BlockParticleEffects.Add(_blockPos);
     }
 }
 

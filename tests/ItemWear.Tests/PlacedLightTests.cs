@@ -176,16 +176,16 @@ namespace ItemWear.Tests
             lod.enabled = true;
             lod.FrameUpdate(Vector3.zero);
             Assert.False(lod.GetLight().enabled);
-            BlockParticle.ParticlesShown.Remove(lanternCell);
+            GameManager.Instance.BlockParticleEffects.Remove(lanternCell);
             ((BlockParticle)lantern).checkParticles(world, lanternCell, dark);
-            Assert.DoesNotContain(lanternCell, BlockParticle.ParticlesShown);
+            Assert.DoesNotContain(lanternCell, GameManager.Instance.BlockParticleEffects);
 
             world.GetChunkFromWorldPos(lanternCell).RebuildBlockEntity(lanternCell, dark);
             Transform model = world.GetChunkFromWorldPos(lanternCell).GetBlockEntity(lanternCell).transform;
             Lod(lanternCell).FrameUpdate(Vector3.zero);
             Assert.False(model.GetComponentInChildren<Light>(true).enabled);
             Assert.False(model.GetComponentInChildren<ParticleSystem>(true).isPlaying);
-            Assert.DoesNotContain(lanternCell, BlockParticle.ParticlesShown);
+            Assert.DoesNotContain(lanternCell, GameManager.Instance.BlockParticleEffects);
         }
 
         [Theory]
