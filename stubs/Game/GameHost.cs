@@ -302,7 +302,13 @@ public class XUiC_ItemStack
     /// <summary>The tier colour of the item's quality.</summary>
     public Color bindingDurabilityColor()
     {
-        return Color.Lerp(new Color(1f, 0f, 0f), new Color(0f, 1f, 0f), ItemStack.itemValue.Quality / 6f);
+        return TierColor(ItemStack.itemValue.Quality);
+    }
+
+    /// <summary>Red at quality 0 to green at quality 6.</summary>
+    public static Color TierColor(int _quality)
+    {
+        return Color.Lerp(new Color(1f, 0f, 0f), new Color(0f, 1f, 0f), _quality / 6f);
     }
 }
 
@@ -322,7 +328,7 @@ public class XUiC_ItemInfoWindow
                 value = iv == null ? string.Empty : iv.Quality.ToString(CultureInfo.InvariantCulture);
                 return true;
             case "durabilitycolor":
-                value = new CachedStringFormatterXuiRgbaColor().Format(Color.Lerp(new Color(1f, 0f, 0f), new Color(0f, 1f, 0f), (iv?.Quality ?? 0) / 6f));
+                value = new CachedStringFormatterXuiRgbaColor().Format(XUiC_ItemStack.TierColor(iv?.Quality ?? 0));
                 return true;
         }
         return false;
