@@ -853,9 +853,10 @@ namespace ItemWearSystem
     public static class ItemValueMaxUseTimesRealismPatch
     {
         /// <summary>
-        /// Caches results by item type shifted left 8 bits OR'd with quality, which is 0 to 6 and
-        /// fits the low byte. Type 1234 at quality 3, for example, gives the key 315907. A stored
-        /// -1 means "let vanilla decide". The cache is never cleared.
+        /// Caches results by item type shifted left 9 bits, OR'd with 256 when the item is a light
+        /// (its own class or an attached mod) and with quality, which is 0 to 6 and fits the low
+        /// byte. Type 1234 at quality 3 without a light, for example, gives the key 631811. A
+        /// stored -1 means "let vanilla decide". The cache is never cleared.
         /// </summary>
         private static readonly System.Collections.Generic.Dictionary<long, int> _maxUseTimesCache = new();
 
@@ -873,13 +874,14 @@ namespace ItemWearSystem
             // Lights and wall fuel block items take their quality from
             // LightWearQualityForMaxCache. Other items with quality are clamped to 1..6, and items
             // without quality use 0.
-            int quality = HandheldLightDurabilityPatchResolve.IsLight(__instance) ||
+            bool isLight = HandheldLightDurabilityPatchResolve.IsLight(__instance);
+            int quality = isLight ||
                           FuelPlacedSyncIdentifiers.ItemNameIsWallFuelLightBlockItem(__instance.ItemClass.Name)
                 ? HandheldLightDurabilityPatch.LightWearQualityForMaxCache(__instance)
                 : __instance.HasQuality
                     ? Mathf.Clamp((int)__instance.Quality, 1, 6)
                     : 0;
-            long key = ((long)__instance.type << 8) | (uint)quality;
+            long key = ((long)__instance.type << 9) | (isLight ? 256L : 0L) | (uint)quality;
             if (_maxUseTimesCache.TryGetValue(key, out int cached))
             {
                 if (cached < 0)

@@ -25,12 +25,19 @@ namespace ItemWear.Tests
             ItemValue wall = new ItemValue(NewBlockItem("wallTorchLightPlayer").Id) { Quality = 3 };
             ItemClass pistol = TestHost.Item("gunPistol", "DegradationBase", "250", "DegradationMax", Tiers);
             ItemValue gun = new ItemValue(pistol.Id) { Quality = 3 };
+            // One gun type with and without a flashlight mod: each keeps its own max, whichever
+            // is asked first.
+            ItemClass rifle = TestHost.Item("gunRifle", "DegradationBase", "250", "ShowQualityBar", "true");
+            ItemValue lit = new ItemValue(rifle.Id) { Quality = 2 };
+            lit.modifications = new[] { new ItemValue(TestHost.Item("modGunFlashlight").Id) };
+            ItemValue plain = new ItemValue(rifle.Id) { Quality = 2 };
             GameHost.Frame();
 
             ItemValue belt = player.inventory.GetItem(0).itemValue;
             Assert.Equal((500, 500), (belt.MaxUseTimes, belt.MaxUseTimesUI));
             Assert.Equal((500, 500), (wall.MaxUseTimes, wall.MaxUseTimesUI));
             Assert.Equal((250, 250), (gun.MaxUseTimes, gun.MaxUseTimesUI));
+            Assert.Equal((600, 250), (lit.MaxUseTimes, plain.MaxUseTimes));
         }
 
         [Theory]
