@@ -328,8 +328,8 @@ namespace ItemWearSystem
         }
 
         /// <summary>
-        /// Marks the cell dark even for a torch or candle, then queues a kill whose lantern flag
-        /// comes from whatever block the world now holds at that cell.
+        /// Marks the cell dark even for a torch or candle, then queues a kill; the flush decides
+        /// lantern or not from the block the cell holds then.
         /// </summary>
         internal static void OnTeLoadedEmpty(TileEntityPlacedFuelLight te)
         {
@@ -412,8 +412,10 @@ namespace ItemWearSystem
                 for (var i = 0; i < _deferredKillPos.Count; i++)
                 {
                     var pos = _deferredKillPos[i];
-                    var lantern = _deferredKillLantern[i];
                     var current = world.GetBlock(pos);
+                    // Lantern or not is read from the block there now: a tile entity loaded
+                    // before its block queued its kill while the cell still held air.
+                    var lantern = FuelPlacedSyncIdentifiers.BlockNameSupportsPlacedRefuel(current.Block?.GetBlockName());
                     // Cells that no longer hold a placed fuel light, because they were broken or
                     // already replaced, and lanterns refuelled since the kill was queued are
                     // skipped without error.

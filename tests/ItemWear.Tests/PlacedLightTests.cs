@@ -108,8 +108,12 @@ namespace ItemWear.Tests
         public void PlacedFuelReadsBackFromSaveAndFromAClientPackageForAMissingTileEntity()
         {
             Vector3i cell = new Vector3i(40, 7, 8);
+            Vector3i spentCell = new Vector3i(41, 7, 8);
             EntityPlayerLocal player = TestHost.NewPlayer();
             Block wallTorch = LightBlock(typeof(BlockTorchHeatMap), "wallTorchLightPlayer");
+            Block lantern = FuelBlock(typeof(BlockLight), "lanternOldPlayer");
+            TestHost.Hold(player, ItemClass.GetItemClass("lanternOldPlayer")).UseTimes = 20f;
+            BlockValue spent = Place(player, lantern, spentCell, meta: 2);
             TestHost.Hold(player, Torch(), quality: 4).UseTimes = 75f;
             BlockValue bv = Place(player, wallTorch, cell);
             GameHost.RunSeconds(3f);
@@ -137,6 +141,15 @@ namespace ItemWear.Tests
             }
             Assert.Equal(saved.LastTickTime, loaded.LastTickTime);
             Assert.Equal(cell, loaded.ToWorldPos());
+
+            // The spent lantern's tile entity was read before its block was set: once the player
+            // is back and frames run, it stays in place, off.
+            world.SetBlockRPC(spentCell, spent);
+            GameHost.SpawnPlayer<EntityPlayerLocal>(world, player.entityId);
+            GameHost.Frame();
+            Assert.Equal(spent.type, world.GetBlock(spentCell).type);
+            Assert.Equal(0, world.GetBlock(spentCell).meta & 2);
+            Assert.True(Te(spentCell).BatteryDepleted);
         }
 
         [Fact]
