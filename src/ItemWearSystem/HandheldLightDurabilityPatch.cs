@@ -844,6 +844,7 @@ namespace ItemWearSystem
             LastSuccessfulRefuelByLightKey.Clear();
             LastEmptyVisualEnforceByLightKey.Clear();
             LastHoldingStateByEntity.Clear();
+            ToolbeltNotifiedFillByEntity.Clear();
             CandleHeldAttachmentRefreshDueFrame.Clear();
             HeldFlameSubTransformResolveCache.Clear();
             HeldFlameVisualProbePrefetchByEntityId.Clear();

@@ -258,7 +258,7 @@ namespace ItemWear.Tests
             // World 1: a held torch burns, a spent torch waits for its swap, a broken lantern's
             // wear is stashed and a spent lantern is dark.
             ItemValue held = TestHost.Hold(player, torch);
-            GameHost.RunSeconds(2f);
+            GameHost.Frame();
             held.UseTimes = 60f;
             Place(player, wallTorch, queued);
             TestHost.Hold(player, lanternItem).UseTimes = 10f;
@@ -281,12 +281,15 @@ namespace ItemWear.Tests
             Assert.Equal(0f, player.bag.ItemGrid[0].itemValue.UseTimes);
             held = TestHost.Hold(player, torch);
             Place(player, wallTorch, queued);
+            int toolbeltEvents = player.inventory.ToolbeltChangedCount;
 
             GameHost.Frame();
 
             Assert.Equal(wallTorch.blockID, (int)world.GetBlock(queued).type);
-            // One drain interval on the first frame, not the ten an old drain time would give.
+            // One drain interval on the first frame, not the ten an old drain time would give,
+            // and the toolbelt hears of it as it did of world 1's same first step.
             Assert.Equal(1f, held.UseTimes);
+            Assert.Equal(toolbeltEvents + 1, player.inventory.ToolbeltChangedCount);
         }
     }
 }
