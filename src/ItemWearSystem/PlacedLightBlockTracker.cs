@@ -54,11 +54,9 @@ namespace ItemWearSystem
         /// </summary>
         private static readonly HashSet<Vector3i> _emptyDarkCells = new HashSet<Vector3i>();
         /// <summary>
-        /// Parallel to _deferredKillLantern: entry i of each list describes the same kill, and
-        /// QueueDeferredKill keeps at most one entry per position.
+        /// Cells waiting for a kill; QueueDeferredKill keeps at most one entry per position.
         /// </summary>
         private static readonly List<Vector3i> _deferredKillPos = new List<Vector3i>(16);
-        private static readonly List<bool> _deferredKillLantern = new List<bool>(16);
         /// <summary>
         /// Reflection handle to the non-public checkParticles; if the lookup finds nothing it stays
         /// null and RestartBlockParticles does nothing.
@@ -263,7 +261,7 @@ namespace ItemWearSystem
             // change waits for the next TickPlacedLights.
             if (depleted && !lantern)
             {
-                QueueDeferredKill(position, lantern: false);
+                QueueDeferredKill(position);
                 return;
             }
 
@@ -272,7 +270,7 @@ namespace ItemWearSystem
             if (depleted && lantern)
             {
                 MarkEmptyDarkCell(position, empty: true);
-                QueueDeferredKill(position, lantern: true);
+                QueueDeferredKill(position);
                 return;
             }
 
@@ -340,10 +338,7 @@ namespace ItemWearSystem
 
             var pos = te.ToWorldPos();
             MarkEmptyDarkCell(pos, empty: true);
-            var world = GameManager.Instance?.World;
-            var bv = world != null ? world.GetBlock(pos) : BlockValue.Air;
-            var lantern = FuelPlacedSyncIdentifiers.BlockNameSupportsPlacedRefuel(bv.Block?.GetBlockName());
-            QueueDeferredKill(pos, lantern);
+            QueueDeferredKill(pos);
         }
 
         /// <summary>
@@ -360,30 +355,28 @@ namespace ItemWearSystem
             if (FuelPlacedSyncIdentifiers.BlockNameSupportsPlacedRefuel(bv.Block?.GetBlockName()))
             {
                 MarkEmptyDarkCell(pos, empty: true);
-                QueueDeferredKill(pos, lantern: true);
+                QueueDeferredKill(pos);
                 return;
             }
 
-            QueueDeferredKill(pos, lantern: false);
+            QueueDeferredKill(pos);
         }
 
         /// <summary>
-        /// Linear search keeps one entry per position and lets the newest flag win: queuing (p,
-        /// false) then (p, true) leaves a single entry with true.
+        /// Linear search keeps one entry per position, so queuing a cell twice leaves a single
+        /// entry.
         /// </summary>
-        private static void QueueDeferredKill(Vector3i pos, bool lantern)
+        private static void QueueDeferredKill(Vector3i pos)
         {
             for (var i = 0; i < _deferredKillPos.Count; i++)
             {
                 if (_deferredKillPos[i].Equals(pos))
                 {
-                    _deferredKillLantern[i] = lantern;
                     return;
                 }
             }
 
             _deferredKillPos.Add(pos);
-            _deferredKillLantern.Add(lantern);
         }
 
         /// <summary>
@@ -445,7 +438,6 @@ namespace ItemWearSystem
                 // Cleared only after the loop finishes; if an exception escapes, the entries stay
                 // queued while finally still resets the re-entry flag.
                 _deferredKillPos.Clear();
-                _deferredKillLantern.Clear();
             }
             finally
             {
@@ -606,7 +598,6 @@ namespace ItemWearSystem
             _teHealCandidates.Clear();
             _emptyDarkCells.Clear();
             _deferredKillPos.Clear();
-            _deferredKillLantern.Clear();
             _lastVisualSweepTime = 0f;
             _blockLightFlags.Clear();
             // Also empties the handheld-light caches, so both sides start over together.
