@@ -11,6 +11,7 @@ using System.IO;
 using ItemWearSystem;
 using UnityEngine;
 using Xunit;
+using static ItemWear.Tests.TestHost;
 
 namespace ItemWear.Tests
 {
@@ -47,12 +48,6 @@ namespace ItemWear.Tests
             BlockValue bv = new BlockValue((uint)block.blockID) { rotation = rotation, meta = meta };
             block.PlaceBlock(ea.world, new BlockPlacement.Result(pos, bv), ea);
             return ea.world.GetBlock(pos);
-        }
-
-        /// <summary>The placed-light tile entity at a cell of the current world, or null.</summary>
-        private static TileEntityPlacedFuelLight Te(Vector3i pos)
-        {
-            return GameManager.Instance.World.GetTileEntity(pos) as TileEntityPlacedFuelLight;
         }
 
         /// <summary>The LightLOD of the block model at a cell of the current world.</summary>

@@ -11,6 +11,7 @@ using System.Text.RegularExpressions;
 using ItemWearSystem;
 using UnityEngine;
 using Xunit;
+using static ItemWear.Tests.TestHost;
 
 namespace ItemWear.Tests
 {
@@ -38,12 +39,6 @@ namespace ItemWear.Tests
             iv.UseTimes = useTimes;
             block.PlaceBlock(player.world, new BlockPlacement.Result(pos, new BlockValue((uint)block.blockID)), player);
             return player.world.GetBlock(pos);
-        }
-
-        /// <summary>The placed fuel light tile entity at a cell, or null.</summary>
-        private static TileEntityPlacedFuelLight Te(Vector3i pos)
-        {
-            return GameManager.Instance.World.GetTileEntity(pos) as TileEntityPlacedFuelLight;
         }
 
         /// <summary>The light of the block model now standing at a cell.</summary>

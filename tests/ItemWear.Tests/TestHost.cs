@@ -4,6 +4,7 @@
  * is unloaded through World.UnloadWorld, so the mod's per-world state is cleared between tests.
  */
 using System;
+using ItemWearSystem;
 using UnityEngine;
 using Xunit;
 
@@ -71,6 +72,12 @@ namespace ItemWear.Tests
             main.gameObject.AddComponent<LightLOD>();
             Child(root, "Flames").gameObject.AddComponent<ParticleSystem>().Play();
             return root;
+        }
+
+        /// <summary>The placed fuel light tile entity at a cell of the current world, or null.</summary>
+        internal static TileEntityPlacedFuelLight Te(Vector3i pos)
+        {
+            return GameManager.Instance.World.GetTileEntity(pos) as TileEntityPlacedFuelLight;
         }
 
         /// <summary>Puts the item in toolbelt slot 0, holds it and gives it a model with a light and a flame.</summary>
