@@ -270,10 +270,9 @@ namespace ItemWearSystem
                         tryRefuel = false;
                     }
 
-                    // The attempt time is stamped under the same conditions as tryRefuel except
-                    // the throttle, so a throttled frame also pushes the next allowed attempt
-                    // back.
-                    if (drainAuthority && (isHeldChemicalLightOn || !isToggle) && playerCanRefuel)
+                    // The attempt time is stamped only when a refuel is actually tried, so a
+                    // throttled frame does not push the next allowed attempt back.
+                    if (tryRefuel)
                     {
                         LastRefuelAttemptByLightKey[lightKey] = now;
                     }
@@ -430,7 +429,7 @@ namespace ItemWearSystem
                     tryRefill = false;
                 }
 
-                // Unlike the held path, the attempt time here is recorded only when a refill is
+                // As in the held path, the attempt time is recorded only when a refill is
                 // actually tried.
                 if (tryRefill)
                 {

@@ -103,6 +103,19 @@ namespace ItemWear.Tests
             Assert.Equal(1, Carried(player, cloth));
         }
 
+        [Fact]
+        public void J4_LightEmptiedAgainWithinTheRefuelCooldownRefillsOnceItPasses()
+        {
+            EntityPlayerLocal player = TestHost.NewPlayer();
+            ItemValue cloth = new ItemValue(TestHost.Item("clothCooldown").Id);
+            ItemValue torch = HoldLight(player, "torch", true,
+                Burn("LightDrainPerTick", "30", "LightDrainInterval", "0.5", "LightFuelItem", "clothCooldown"));
+            player.bag.SetSlot(0, new ItemStack(cloth.Clone(), 2));
+
+            GameHost.RunSeconds(3f);
+            Assert.Equal(0, Carried(player, cloth));
+        }
+
         [Theory]
         [InlineData("RealismRefuelBreakChance", "100%", null, true)]
         [InlineData("BreakChance", "1", "Jammed, repair it.", true)]
