@@ -1,10 +1,11 @@
 /*
  * Runs as a Harmony postfix on every player's live update and skips the local player. For each
  * other player it reads seven numeric entity variables, and any value of 1 or more hides the
- * matching light visual. One per-entity map of timestamps limits how often this runs, and a second
- * map keeps the transforms found under the player's root so the deep child searches are not
- * repeated on every pass. Flames have their particles stopped and cleared before being
- * deactivated, and lasers also lose their line renderers and emissive materials.
+ * matching light visual until the value drops back below 1. One per-entity map of timestamps
+ * limits how often this runs, and a second map keeps the transforms found under the player's root
+ * so the deep child searches are not repeated on every pass. Flames have their particles stopped
+ * and cleared before being deactivated, and lasers also lose their line renderers and emissive
+ * materials.
  */
 using System.Collections.Generic;
 using HarmonyLib;
@@ -55,6 +56,13 @@ namespace ItemWearSystem
             internal Transform LaserTransform;
             internal bool TransformsResolved;
             internal float LastResolveTime;
+            // What the passes hid, so it is shown again once its cvar is back below 1: the
+            // objects of each group, the laser lines with their point counts, and the head light.
+            internal readonly List<GameObject> HiddenFlames = new List<GameObject>();
+            internal readonly List<GameObject> HiddenFlashlights = new List<GameObject>();
+            internal readonly List<GameObject> HiddenLaser = new List<GameObject>();
+            internal readonly Dictionary<LineRenderer, int> HiddenLaserLines = new Dictionary<LineRenderer, int>();
+            internal bool HeadLightHidden;
         }
 
         /// <summary>
@@ -132,6 +140,26 @@ namespace ItemWearSystem
             return false;
         }
 
+        /// <summary>
+        /// Shows again the objects that earlier passes hid: each one is reactivated, and a flame's
+        /// particle system emits and plays again. Objects destroyed since are skipped.
+        /// </summary>
+        private static void ShowAgain(List<GameObject> hidden)
+        {
+            for (int i = 0; i < hidden.Count; i++)
+            {
+                GameObject go = hidden[i];
+                if (go == null) continue;
+                go.SetActive(true);
+                ParticleSystem ps = go.GetComponent<ParticleSystem>();
+                if (ps == null) continue;
+                ParticleSystem.EmissionModule em = ps.emission;
+                em.enabled = true;
+                ps.Play(true);
+            }
+            hidden.Clear();
+        }
+
         private static void Postfix(EntityPlayer __instance)
         {
             if (__instance == null || __instance is EntityPlayerLocal)
@@ -166,9 +194,10 @@ namespace ItemWearSystem
             bool gunLaserOn  = __instance.GetCVar("GunLaserOff")      >= 1f;
             bool helmetOn   = __instance.GetCVar("HelmetLightOff")    >= 1f;
 
-            // Returning before GetOrCreateCache means players with nothing to hide never get a
-            // cache or a transform search.
-            if (!torchOn && !candleOn && !bsOn && !flashlightOn && !gunFlashlightOn && !gunLaserOn && !helmetOn)
+            // Returning before GetOrCreateCache means players with nothing to hide, and nothing
+            // hidden before, never get a cache or a transform search.
+            if (!torchOn && !candleOn && !bsOn && !flashlightOn && !gunFlashlightOn && !gunLaserOn && !helmetOn &&
+                !_entityCaches.ContainsKey(id))
                 return;
 
             RemoteEntityLightCache cache = GetOrCreateCache(id);
@@ -177,6 +206,9 @@ namespace ItemWearSystem
 
             if (helmetOn)
                 __instance.SetPartActive("HeadLight", false);
+            else if (cache.HeadLightHidden)
+                __instance.SetPartActive("HeadLight", true);
+            cache.HeadLightHidden = helmetOn;
 
             if (torchOn || candleOn || bsOn)
             {
@@ -198,8 +230,13 @@ namespace ItemWearSystem
                         ParticleSystem.EmissionModule em = ps.emission;
                         em.enabled = false;
                     }
+                    cache.HiddenFlames.Add(ft.gameObject);
                     ft.gameObject.SetActive(false);
                 }
+            }
+            else
+            {
+                ShowAgain(cache.HiddenFlames);
             }
 
             // Held and gun flashlights share one transform list, so either flag hides every match.
@@ -212,15 +249,23 @@ namespace ItemWearSystem
                     if (fl == null || !fl.gameObject.activeSelf)
                         continue;
 
+                    cache.HiddenFlashlights.Add(fl.gameObject);
                     fl.gameObject.SetActive(false);
                 }
+            }
+            else
+            {
+                ShowAgain(cache.HiddenFlashlights);
             }
 
             if (gunLaserOn)
             {
                 Transform lt = cache.LaserTransform;
                 if (lt != null && lt.gameObject.activeSelf)
+                {
+                    cache.HiddenLaser.Add(lt.gameObject);
                     lt.gameObject.SetActive(false);
+                }
 
                 // Disable every LineRenderer under the combo gun model.
                 const string ComboGunRootName = "m9flashlightlasercombo";
@@ -236,6 +281,8 @@ namespace ItemWearSystem
                         {
                             LineRenderer lr = comboLines[li];
                             if (lr == null) continue;
+                            if (lr.enabled) cache.HiddenLaserLines[lr] = lr.positionCount;
+                            if (lr.gameObject.activeSelf) cache.HiddenLaser.Add(lr.gameObject);
                             lr.enabled = false;
                             // With zero positions the renderer has no line left to draw.
                             lr.positionCount = 0;
@@ -247,6 +294,17 @@ namespace ItemWearSystem
                 // Runs whenever the laser flag is set, even if no laser transform or combo gun was
                 // found.
                 HandheldLightDurabilityPatch.SuppressThirdPartyGunLaserEmissiveMaterials(root);
+            }
+            else
+            {
+                ShowAgain(cache.HiddenLaser);
+                foreach (KeyValuePair<LineRenderer, int> line in cache.HiddenLaserLines)
+                {
+                    if (line.Key == null) continue;
+                    line.Key.positionCount = line.Value;
+                    line.Key.enabled = true;
+                }
+                cache.HiddenLaserLines.Clear();
             }
         }
     }

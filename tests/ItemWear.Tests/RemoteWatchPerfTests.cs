@@ -73,6 +73,16 @@ namespace ItemWear.Tests
             Assert.Equal(hidden != "Flames", flame.isPlaying && flame.particleCount == 5 && flame.emission.enabled);
             LineRenderer beam = GameUtils.FindDeepChild(remote.RootTransform, "beam").GetComponent<LineRenderer>();
             Assert.Equal(hidden != "LaserSight", beam.enabled && beam.positionCount == 2 && beam.gameObject.activeSelf);
+
+            // Back at 0, the cvar no longer hides anything: what was hidden shows again.
+            if (cvar != null)
+            {
+                remote.SetCVar(cvar, 0f);
+            }
+            GameHost.RunSeconds(0.5f);
+            Assert.All(Parts, part => Assert.True(Shown(remote, part)));
+            Assert.True(flame.isPlaying && flame.emission.enabled);
+            Assert.True(beam.enabled && beam.positionCount == 2 && beam.gameObject.activeSelf);
         }
 
         [Fact]
