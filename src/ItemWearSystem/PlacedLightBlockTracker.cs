@@ -71,6 +71,11 @@ namespace ItemWearSystem
         /// once until HealPlayerLightsWithoutTe drains the list.
         /// </summary>
         private static readonly List<Vector3i> _teHealCandidates = new List<Vector3i>();
+        /// <summary>
+        /// Intensity of each lit plain light, one that no LightLOD drives, from before its block
+        /// entity was switched off; switching the block entity on gives it back.
+        /// </summary>
+        private static readonly Dictionary<Light, float> _plainLightIntensityBeforeOff = new Dictionary<Light, float>();
 
         /// <summary>
         /// Wear captured from a tile entity at pickup, held until the item or a re-placed block
@@ -600,6 +605,7 @@ namespace ItemWearSystem
             _deferredKillPos.Clear();
             _lastVisualSweepTime = 0f;
             _blockLightFlags.Clear();
+            _plainLightIntensityBeforeOff.Clear();
             // Also empties the handheld-light caches, so both sides start over together.
             HandheldLightDurabilityPatch.ClearAllRuntimeCaches();
         }
@@ -1302,7 +1308,7 @@ namespace ItemWearSystem
             if (!enabled)
             {
                 // Every Light component is disabled with zero intensity, including lights not
-                // driven by a LOD.
+                // driven by a LOD, whose lit intensity is kept for the on path.
                 var lights = bed.transform.GetComponentsInChildren<Light>(true);
                 if (lights != null)
                 {
@@ -1311,6 +1317,11 @@ namespace ItemWearSystem
                         if (lights[i] == null)
                         {
                             continue;
+                        }
+
+                        if (lights[i].enabled && lights[i].intensity > 0f && lights[i].GetComponent<LightLOD>() == null)
+                        {
+                            _plainLightIntensityBeforeOff[lights[i]] = lights[i].intensity;
                         }
 
                         lights[i].enabled = false;
@@ -1346,6 +1357,18 @@ namespace ItemWearSystem
             }
             else
             {
+                // Plain lights that the off path darkened get their intensity back; LOD lights
+                // were switched on above.
+                var lights = bed.transform.GetComponentsInChildren<Light>(true);
+                for (var i = 0; i < lights.Length; i++)
+                {
+                    if (lights[i] != null && _plainLightIntensityBeforeOff.Remove(lights[i], out var intensity))
+                    {
+                        lights[i].enabled = true;
+                        lights[i].intensity = intensity;
+                    }
+                }
+
                 // Particle objects are only re-activated here; RestartBlockParticles in
                 // TurnOnPlacedFuelLight restarts the block's particle effect.
                 var particles = bed.transform.GetComponentsInChildren<ParticleSystem>(true);
