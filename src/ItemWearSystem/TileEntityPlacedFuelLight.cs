@@ -214,8 +214,8 @@ namespace ItemWearSystem
 
             ulong now = GameTimer.Instance.ticks;
             // Converts the tick difference to seconds at 20 ticks per second, so 100 ticks burn 5
-            // seconds. The subtraction is done in float.
-            float elapsed = LastTickTime > 0UL ? ((float)now - (float)LastTickTime) / 20f : 0f;
+            // seconds. The subtraction is done in whole ticks, signed, before the conversion.
+            float elapsed = LastTickTime > 0UL ? ((long)now - (long)LastTickTime) / 20f : 0f;
             // The reference moves forward even when the steps below return early, so those ticks
             // are never burned later.
             LastTickTime = now;
