@@ -1,5 +1,5 @@
 /*
- * J2 to J4 and J7, held lights: a lit torch, candle, switched-on flashlight or gun flashlight
+ * Held lights: a lit torch, candle, switched-on flashlight or gun flashlight
  * burns down once per drain interval over the host's frames, goes out with its cvar set and its
  * flame and light hidden when empty with no fuel, refills from fuel in the bag or toolbelt (and
  * may jam doing so), and adds nothing to the stealth light level once depleted. Also the rules
@@ -27,7 +27,7 @@ namespace ItemWear.Tests
         [InlineData("flashlight", true, 10f, 30f)]
         [InlineData("gun", true, 10f, 30f)]
         [InlineData("torch", false, 100f, 600f)]
-        public void J2_LitHeldLightBurnsOncePerIntervalUpToItsMax(string kind, bool withProperties, float perTick, float max)
+        public void LitHeldLightBurnsOncePerIntervalUpToItsMax(string kind, bool withProperties, float perTick, float max)
         {
             EntityPlayerLocal player = TestHost.NewPlayer();
             ItemValue light = HoldLight(player, kind, true, withProperties ? Burn10Of30 : new string[0]);
@@ -49,7 +49,7 @@ namespace ItemWear.Tests
         [InlineData("flashlight", null, "HeldFlashlightOff")]
         [InlineData("gun", null, "GunFlashlightOff")]
         [InlineData("oilLamp", "candle", "CandleOff")]
-        public void J3_EmptyLightWithNoFuelGoesOutAndStaysDark(string kind, string lightKind, string cvar)
+        public void EmptyLightWithNoFuelGoesOutAndStaysDark(string kind, string lightKind, string cvar)
         {
             EntityPlayerLocal player = TestHost.NewPlayer();
             ItemValue light = HoldLight(player, kind, true, lightKind == null ? Burn10Of30 : Burn("LightKind", lightKind));
@@ -68,7 +68,7 @@ namespace ItemWear.Tests
         [Theory]
         [InlineData("torch")]
         [InlineData("candle")]
-        public void J3_LateUpdateHidesTheFlameOfANewModelOfAnEmptyLight(string kind)
+        public void LateUpdateHidesTheFlameOfANewModelOfAnEmptyLight(string kind)
         {
             EntityPlayerLocal player = TestHost.NewPlayer();
             HoldLight(player, kind, true, Burn10Of30);
@@ -82,7 +82,7 @@ namespace ItemWear.Tests
         }
 
         [Fact]
-        public void J4_EmptyTorchRefillsFromCarriedFuelUntilTooLittleIsLeft()
+        public void EmptyTorchRefillsFromCarriedFuelUntilTooLittleIsLeft()
         {
             EntityPlayerLocal player = TestHost.NewPlayer();
             ItemValue cloth = new ItemValue(TestHost.Item("clothBurn").Id);
@@ -104,7 +104,7 @@ namespace ItemWear.Tests
         }
 
         [Fact]
-        public void J4_LightEmptiedAgainWithinTheRefuelCooldownRefillsOnceItPasses()
+        public void LightEmptiedAgainWithinTheRefuelCooldownRefillsOnceItPasses()
         {
             EntityPlayerLocal player = TestHost.NewPlayer();
             ItemValue cloth = new ItemValue(TestHost.Item("clothCooldown").Id);
@@ -120,7 +120,7 @@ namespace ItemWear.Tests
         [InlineData("RealismRefuelBreakChance", "100%", null, true)]
         [InlineData("BreakChance", "1", "Jammed, repair it.", true)]
         [InlineData("RealismRefuelBreakChance", "0", null, false)]
-        public void J4_RefuelRollsTheBreakChanceAndAJammedLightTakesNoFuel(string key, string chance, string localized, bool jams)
+        public void RefuelRollsTheBreakChanceAndAJammedLightTakesNoFuel(string key, string chance, string localized, bool jams)
         {
             EntityPlayerLocal player = TestHost.NewPlayer();
             ItemValue cloth = new ItemValue(TestHost.Item("clothJam").Id);
@@ -160,7 +160,7 @@ namespace ItemWear.Tests
         [InlineData("flashlight", true, 0f)]
         [InlineData("torch", false, 0.5f)]
         [InlineData("torch", true, 0f)]
-        public void J7_DepletedHeldLightAddsNothingToTheLightLevel(string kind, bool depleted, float level)
+        public void DepletedHeldLightAddsNothingToTheLightLevel(string kind, bool depleted, float level)
         {
             EntityPlayerLocal player = TestHost.NewPlayer();
             string shinesWhen = kind == "torch" ? "AlwaysActive" : "Activatable";

@@ -1,7 +1,7 @@
 /*
- * J5, helmet light and night vision: a light mod on a worn helmet drains while switched on,
+ * Helmet light and night vision: a light mod on a worn helmet drains while switched on,
  * refills from carried fuel and otherwise goes out with its HeadLight part or NightVision screen
- * effect off. J6, switch-on gate: the radial menu leaves an empty light with no fuel, or a jammed
+ * effect off. Switch-on gate: the radial menu leaves an empty light with no fuel, or a jammed
  * one, off and says why, switches it on when fuel is carried, and toggles burning-shaft mods
  * itself. Also the helmet rules: fuel order and amount, jam on refuel, interval catch-up, no
  * drain while off.
@@ -14,7 +14,7 @@ namespace ItemWear.Tests
     public class HelmetAndSwitchTests
     {
         [Fact]
-        public void J5_HelmetLightDrainsRefillsFromBagThenGoesOut()
+        public void HelmetLightDrainsRefillsFromBagThenGoesOut()
         {
             EntityPlayerLocal player = TestHost.NewPlayer();
             ItemClass fat = TestHost.Item("fatJ5a");
@@ -40,7 +40,7 @@ namespace ItemWear.Tests
         }
 
         [Fact]
-        public void J5_NightVisionWithDefaultsDrainsAndGoesOutWithoutFuel()
+        public void NightVisionWithDefaultsDrainsAndGoesOutWithoutFuel()
         {
             EntityPlayerLocal player = TestHost.NewPlayer();
             ItemValue nvg = Wear(player, 8, TestHost.Item("modArmorNightVisionJ5b"));
@@ -124,7 +124,7 @@ namespace ItemWear.Tests
         }
 
         [Fact]
-        public void J6_RadialKeepsAnEmptyFlashlightOffWithoutFuelAndSwitchesItOnWithFuel()
+        public void RadialKeepsAnEmptyFlashlightOffWithoutFuelAndSwitchesItOnWithFuel()
         {
             EntityPlayerLocal player = TestHost.NewPlayer();
             ItemClass paint = TestHost.Item("paintJ6a");
@@ -148,7 +148,7 @@ namespace ItemWear.Tests
         [InlineData("battery", "meleeToolFlashlight02J6battery: battery empty. Need 1x resource9VBatteryJ6.")]
         [InlineData("localized", "Need 1x fuelJ6 for meleeToolFlashlight02J6localized")]
         [InlineData("helmet", "modArmorHelmetLightJ6helmet: out of fuel. Need 1x resourceAnimalFat.")]
-        public void J6_RadialSaysWhyALightStaysOff(string why, string tooltip)
+        public void RadialSaysWhyALightStaysOff(string why, string tooltip)
         {
             EntityPlayerLocal player = TestHost.NewPlayer();
             ItemValue light = why == "helmet"
@@ -179,7 +179,7 @@ namespace ItemWear.Tests
         }
 
         [Fact]
-        public void J6_BurningShaftIsRefilledAndToggledByTheModItself()
+        public void BurningShaftIsRefilledAndToggledByTheModItself()
         {
             EntityPlayerLocal player = TestHost.NewPlayer();
             ItemClass gas = TestHost.Item("gasJ6c");

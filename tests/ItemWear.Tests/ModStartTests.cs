@@ -1,5 +1,5 @@
 /*
- * J1, mod start: InitMod applies every patch class of the mod under its Harmony id, and opening
+ * Mod start: InitMod applies every patch class of the mod under its Harmony id, and opening
  * the main menu logs that the mod is loaded.
  */
 using System;

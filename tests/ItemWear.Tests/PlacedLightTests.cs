@@ -1,5 +1,5 @@
 /*
- * J10, J11 and J18, placed fuel lights: placing a light while holding its item keeps the item's
+ * Placed fuel lights: placing a light while holding its item keeps the item's
  * wear and quality in a tile entity that burns down over game ticks and survives save, read and
  * network sync; an empty placed light goes dark and stays dark (lantern switched off, torch or
  * candle swapped); unloading the world forgets every placed and held light. Plus the rules they
@@ -57,7 +57,7 @@ namespace ItemWear.Tests
         }
 
         [Fact]
-        public void J10_PlacedTorchKeepsItemWearAndBurnsDownOverGameTicks()
+        public void PlacedTorchKeepsItemWearAndBurnsDownOverGameTicks()
         {
             EntityPlayerLocal player = TestHost.NewPlayer();
             Block wallTorch = LightBlock(typeof(BlockTorchHeatMap), "wallTorchLightPlayer");
@@ -148,7 +148,7 @@ namespace ItemWear.Tests
         }
 
         [Fact]
-        public void J11_BurntOutLanternStaysDarkAndTorchIsSwappedForItsUnlitBlock()
+        public void BurntOutLanternStaysDarkAndTorchIsSwappedForItsUnlitBlock()
         {
             Vector3i lanternCell = new Vector3i(50, 4, 50);
             Vector3i torchCell = new Vector3i(52, 4, 50);
@@ -239,7 +239,7 @@ namespace ItemWear.Tests
         }
 
         [Fact]
-        public void J18_UnloadWorldForgetsPlacedLightsStashesAndHeldLightState()
+        public void UnloadWorldForgetsPlacedLightsStashesAndHeldLightState()
         {
             Vector3i queued = new Vector3i(60, 2, 60);
             Vector3i stashed = new Vector3i(62, 2, 60);

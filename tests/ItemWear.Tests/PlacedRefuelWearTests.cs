@@ -1,5 +1,5 @@
 /*
- * J12 to J14, placed fuel lights as a player meets them: an empty lantern offers refuel and take,
+ * Placed fuel lights as a player meets them: an empty lantern offers refuel and take,
  * refuels from carried fuel or says what it needs; a partly burnt light that is picked up,
  * destroyed or harvested gives back an item with its remaining wear and quality; looking at a
  * placed light adds its fuel or battery status to the host's prompt. Each test starts from

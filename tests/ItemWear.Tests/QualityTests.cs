@@ -1,7 +1,7 @@
 /*
- * J8, max uses by quality: ItemValue.MaxUseTimes / MaxUseTimesUI of lights read the DegradationMax
+ * Max uses by quality: ItemValue.MaxUseTimes / MaxUseTimesUI of lights read the DegradationMax
  * tier of their quality (600 without one), wall fuel-light block items follow the same list and
- * other items keep the host's value. J9, quality display: ShowQuality blocks give their item a
+ * other items keep the host's value. Quality display: ShowQuality blocks give their item a
  * quality bar and stack 1, light items that want the bar get quality, and flame and wall-fuel
  * items hide their quality number behind the amber bar in the toolbelt and the item info window.
  */

@@ -1,5 +1,5 @@
 /*
- * J15, J16 and J17 through InitMod and the host's own events: a remote player's "...Off" cvars
+ * Remote lights, the companion watch and iw_perf through InitMod and the host's own events: a remote player's "...Off" cvars
  * hide the matching light visuals after its live update (at most every 0.5 s per player); the
  * companion watch's delegates answer and strip or restore the watch glow, and switching the held
  * light resets the watch LCD accent; "iw_perf" typed in the console measures and reports the
