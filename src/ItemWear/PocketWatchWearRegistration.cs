@@ -61,8 +61,7 @@ namespace ItemWear
             {
                 if (_resetLcdAccentMethod == null)
                 {
-                    Type lcdAccentType = ResolvePocketWatchType(LcdAccentTypeName);
-                    _resetLcdAccentMethod = lcdAccentType?.GetMethod(
+                    _resetLcdAccentMethod = ResolvePocketWatchType(LcdAccentTypeName)?.GetMethod(
                         "ResetWatchLcdHudEmissionAccentState",
                         BindingFlags.Static | BindingFlags.Public);
                 }
@@ -92,15 +91,13 @@ namespace ItemWear
 
             // CreateDelegate throws if the method's signature does not match the field's delegate
             // type; the catch in Register turns that into a warning.
-            Delegate callback = Delegate.CreateDelegate(field.FieldType, target);
-            field.SetValue(null, callback);
+            field.SetValue(null, Delegate.CreateDelegate(field.FieldType, target));
             return true;
         }
 
         private static Type ResolvePocketWatchType(string fullTypeName)
         {
-            Assembly mod = FindLoadedAssembly(PocketWatchAssemblyName);
-            return mod?.GetType(fullTypeName, throwOnError: false);
+            return FindLoadedAssembly(PocketWatchAssemblyName)?.GetType(fullTypeName, throwOnError: false);
         }
 
         /// <summary>

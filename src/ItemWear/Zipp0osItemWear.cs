@@ -16,8 +16,7 @@ namespace ItemWear
             try
             {
                 PocketWatchWearRegistration.Register();
-                var harmony = new Harmony("com.rensavex.itemwear");
-                harmony.PatchAll();
+                new Harmony("com.rensavex.itemwear").PatchAll();
             }
             catch (Exception ex)
             {
