@@ -137,13 +137,13 @@ namespace ItemWearSystem
             {
                 if (ic == null)
                 {
-                    return 0f;
+                    return DefaultBreakChanceAfterRefuel;
                 }
 
                 if (!TryGetItemPropertyStringAny(ic, BreakChancePropertyKeys, out string raw) ||
                     string.IsNullOrWhiteSpace(raw))
                 {
-                    return 0f;
+                    return DefaultBreakChanceAfterRefuel;
                 }
 
                 return ParseBreakChanceRaw(raw);
@@ -244,8 +244,8 @@ namespace ItemWearSystem
                     return false;
                 }
 
-                int ml = ResolveMaxUses(durabilityTarget);
-                if (ml <= 0)
+                int maxUses = ResolveMaxUses(durabilityTarget);
+                if (maxUses <= 0)
                 {
                     return false;
                 }
@@ -253,7 +253,7 @@ namespace ItemWearSystem
                 // The flag and the maximum use count are written together, so the jammed node also
                 // reads as empty to every depletion check.
                 durabilityTarget.SetMetadata(MetaKey, 1, "int");
-                durabilityTarget.UseTimes = ml;
+                durabilityTarget.UseTimes = maxUses;
                 return true;
             }
 
@@ -491,9 +491,9 @@ namespace ItemWearSystem
                 if (nextActivated)
                 {
                     ItemStack heldStack = player.inventory?.holdingItemStack;
-                    bool knownFuelShaftBundleTry = HandheldLightDurabilityPatch
+                    bool hasKnownFuel = HandheldLightDurabilityPatch
                         .PlayerHasKnownFuelForTarget(player, holding, vanillaMatch);
-                    if (HandheldLightDurabilityPatch.IsLightValueDepleted(vanillaMatch) && knownFuelShaftBundleTry && heldStack != null)
+                    if (HandheldLightDurabilityPatch.IsLightValueDepleted(vanillaMatch) && hasKnownFuel && heldStack != null)
                     {
                         HandheldLightDurabilityPatch.TryImmediateHeldRefill(player, heldStack);
                     }
@@ -566,8 +566,8 @@ namespace ItemWearSystem
                 return;
             }
 
-            int ul = HandheldLightDurabilityPatch.ResolveMaxUses(durabilityTarget);
-            if (ul <= 0)
+            int maxUses = HandheldLightDurabilityPatch.ResolveMaxUses(durabilityTarget);
+            if (maxUses <= 0)
             {
                 return;
             }
@@ -575,8 +575,8 @@ namespace ItemWearSystem
             // Clamping and then comparing against the maximum minus float.Epsilon means it only
             // goes on at a full count. With a maximum of 600, UseTimes of 599.5 returns early,
             // while 600 or more proceeds.
-            float ut = Mathf.Clamp(durabilityTarget.UseTimes, 0f, ul);
-            if (ut < ul - float.Epsilon)
+            float useTimes = Mathf.Clamp(durabilityTarget.UseTimes, 0f, maxUses);
+            if (useTimes < maxUses - float.Epsilon)
             {
                 return;
             }
@@ -619,10 +619,10 @@ namespace ItemWearSystem
             // FlameRootNameWorkList is a shared list that FillFlameRootNameList refills for every
             // sweep, so it must not be kept between calls.
             HandheldLightDurabilityPatch.FillFlameRootNameList(rigRoot, durabilityTarget, HandheldLightDurabilityPatch.FlameRootNameWorkList);
-            System.Collections.Generic.List<string> rooted = HandheldLightDurabilityPatch.FlameRootNameWorkList;
-            for (int i = 0; i < rooted.Count; i++)
+            System.Collections.Generic.List<string> flameRootNames = HandheldLightDurabilityPatch.FlameRootNameWorkList;
+            for (int i = 0; i < flameRootNames.Count; i++)
             {
-                string rootName = rooted[i];
+                string rootName = flameRootNames[i];
                 Transform flameRoot = HandheldLightDurabilityPatch.FindFlameSubTransform(held, rootName);
                 if (flameRoot == null)
                 {
@@ -879,7 +879,7 @@ namespace ItemWearSystem
                           FuelPlacedSyncIdentifiers.ItemNameIsWallFuelLightBlockItem(__instance.ItemClass.Name)
                 ? HandheldLightDurabilityPatch.LightWearQualityForMaxCache(__instance)
                 : __instance.HasQuality
-                    ? Mathf.Clamp((int)__instance.Quality, 1, 6)
+                    ? Mathf.Clamp(__instance.Quality, 1, 6)
                     : 0;
             long key = ((long)__instance.type << 9) | (isLight ? 256L : 0L) | (uint)quality;
             if (_maxUseTimesCache.TryGetValue(key, out int cached))
@@ -912,15 +912,15 @@ namespace ItemWearSystem
         private static int ComputeMaxUseTimes(ItemValue item, int quality)
         {
             if (FuelPlacedSyncIdentifiers.ItemNameIsWallFuelLightBlockItem(item.ItemClass.Name) &&
-                LightDurabilityShared.TryGetDegradationMaxRaw(item.ItemClass, out string wallArmorMerged))
+                LightDurabilityShared.TryGetDegradationMaxRaw(item.ItemClass, out string wallDegText))
             {
                 // Quality 0 is read as tier 1, so an item without quality still gets the first
                 // tier entry.
                 int wq = quality > 0 ? quality : 1;
-                int armorDeg = LightDurabilityShared.GetTierDegradationMax(wallArmorMerged.Split(new[] { ',' }), wq);
-                if (armorDeg > 0)
+                int wallTierDeg = LightDurabilityShared.GetTierDegradationMax(wallDegText.Split(new[] { ',' }), wq);
+                if (wallTierDeg > 0)
                 {
-                    return armorDeg;
+                    return wallTierDeg;
                 }
             }
 
@@ -932,17 +932,17 @@ namespace ItemWearSystem
                 // before its tier is looked up.
                 if (item.HasQuality && item.Quality < 1)
                 {
-                    item.Quality = (ushort)1;
+                    item.Quality = 1;
                     wearQuality = 1;
                 }
 
-                int lightWearMerge =
+                int wearTierDeg =
                     LightDurabilityShared.GetTierDegradationMax(wearDeg.Split(new[] { ',' }), wearQuality);
                 // A tier value of 0 or less falls through to the next source rather than being
                 // returned.
-                if (lightWearMerge > 0)
+                if (wearTierDeg > 0)
                 {
-                    return lightWearMerge;
+                    return wearTierDeg;
                 }
             }
 
@@ -1048,7 +1048,7 @@ namespace ItemWearSystem
                 return 0;
             }
 
-            int quality = itemValue.HasQuality ? Mathf.Clamp((int)itemValue.Quality, 1, 6) : 1;
+            int quality = itemValue.HasQuality ? Mathf.Clamp(itemValue.Quality, 1, 6) : 1;
             if (itemValue.HasQuality && itemValue.Quality < 1)
             {
                 itemValue.Quality = (ushort)quality;

@@ -15,7 +15,6 @@ using UnityEngine.Rendering;
 using UnityEngine;
 using System.Runtime.CompilerServices;
 using System.Globalization;
-using XMLData.Item;
 
 namespace ItemWearSystem
 {
@@ -219,7 +218,7 @@ namespace ItemWearSystem
                     return new IntrinsicLightDefaults(
                         "default",
                         1f,
-                        1f,
+                        DrainPerTick,
                         SharedDefaultFuelItems,
                         false,
                         false,
@@ -318,10 +317,10 @@ namespace ItemWearSystem
         {
             if (ic == null) return;
 
-            if (TryGetItemPropertyStringAny(ic, PropDrainIntervalKeys, out string sInt)
-                && float.TryParse(sInt, NumberStyles.Float, CultureInfo.InvariantCulture, out float fInt))
+            if (TryGetItemPropertyStringAny(ic, PropDrainIntervalKeys, out string sInterval)
+                && float.TryParse(sInterval, NumberStyles.Float, CultureInfo.InvariantCulture, out float fInterval))
             {
-                p.DrainIntervalSeconds = fInt;
+                p.DrainIntervalSeconds = fInterval;
             }
 
             if (TryGetItemPropertyStringAny(ic, PropDrainPerTickKeys, out string sDrain)
@@ -426,8 +425,8 @@ namespace ItemWearSystem
         /// </summary>
         private static LightDrainKind ResolveAmbiguousItemClassTorchKind(ItemClass ic)
         {
-            string low = ((ItemData)ic)?.Name ?? string.Empty;
-            if (low.IndexOf("candle", StringComparison.OrdinalIgnoreCase) >= 0)
+            string name = ic?.Name ?? string.Empty;
+            if (name.IndexOf("candle", StringComparison.OrdinalIgnoreCase) >= 0)
                 return LightDrainKind.Candle;
             if (TryGetItemPropertyString(ic, "DisplayType", out string dt)
                 && !string.IsNullOrEmpty(dt) && dt.IndexOf("candle", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -479,7 +478,7 @@ namespace ItemWearSystem
             if (typeName.IndexOf("ItemClassBook", StringComparison.Ordinal) >= 0)
                 return true;
 
-            string itemName = ((ItemData)ic).Name ?? string.Empty;
+            string itemName = ic.Name ?? string.Empty;
             if (itemName.StartsWith("schematic", StringComparison.OrdinalIgnoreCase))
                 return true;
             if (itemName.EndsWith("Schematic", StringComparison.OrdinalIgnoreCase))
@@ -510,7 +509,7 @@ namespace ItemWearSystem
             if (ItemClassExcludesFromHeldLightHandling(ic))
                 return LightDrainKind.Default;
 
-            string name = ((ItemData)ic)?.Name ?? string.Empty;
+            string name = ic?.Name ?? string.Empty;
             // Wall fuel light block items stay Default here. The tier-UI and hide-quality checks
             // test them by name on their own.
             if (FuelPlacedSyncIdentifiers.ItemNameIsWallFuelLightBlockItem(name))
@@ -626,7 +625,7 @@ namespace ItemWearSystem
             if (ic == null)
                 return IntrinsicDefaultLightProfile;
 
-            int classId = ((ItemData)ic).Id;
+            int classId = ic.Id;
             if (_profileCacheByType.TryGetValue(classId, out LightDrainProfile cached))
                 return cached;
 
@@ -658,7 +657,7 @@ namespace ItemWearSystem
         {
             if (ItemClassExcludesFromHeldLightHandling(ic))
                 return false;
-            if (FuelPlacedSyncIdentifiers.ItemNameIsWallFuelLightBlockItem(((ItemData)ic).Name))
+            if (FuelPlacedSyncIdentifiers.ItemNameIsWallFuelLightBlockItem(ic.Name))
                 return true;
             // Any kind other than Default, taken from the cached profile, forces the tier UI.
             return ResolveProfileForItemClass(ic).Kind != LightDrainKind.Default;
@@ -697,7 +696,7 @@ namespace ItemWearSystem
         {
             if (ItemClassExcludesFromHeldLightHandling(ic))
                 return false;
-            if (FuelPlacedSyncIdentifiers.ItemNameIsWallFuelLightBlockItem(((ItemData)ic).Name))
+            if (FuelPlacedSyncIdentifiers.ItemNameIsWallFuelLightBlockItem(ic.Name))
                 return true;
             LightDrainKind kind = ResolveProfileForItemClass(ic).Kind;
             // Only the flame kinds hide the number. Flashlights, helmet lights, NVG, lasers and
@@ -927,22 +926,22 @@ namespace ItemWearSystem
         {
             if (player == null) return string.Empty;
             // Cache by entity, profile id, slot and quality so the key string is not rebuilt every frame.
-            int classHash = profile?.Id?.GetHashCode() ?? 0;
+            int profileIdHash = profile?.Id?.GetHashCode() ?? 0;
             // The entity id is shifted above the profile hash bits. Adding 2048 and 256 makes the
             // -1 defaults positive before they are mixed in by the multiply-by-397 steps, so slot
             // -1 enters as 2047.
-            long key = (((long)player.entityId) << 33) ^ (uint)classHash;
+            long key = (((long)player.entityId) << 33) ^ (uint)profileIdHash;
             key = (key * 397L) ^ (uint)(heldSlot + 2048);
             key = (key * 397L) ^ (uint)(heldQuality + 256);
             if (_lightStateKeyCache.TryGetValue(key, out string cached))
                 return cached;
             // A null profile or Id becomes "default" in the text, while the hash part uses 0.
             string profileId = profile?.Id ?? "default";
-            string refuel = player.entityId + ":held:" + profileId
+            string stateKey = player.entityId + ":held:" + profileId
                              + ":slot" + heldSlot.ToString()
                              + ":q" + heldQuality.ToString();
-            _lightStateKeyCache[key] = refuel;
-            return refuel;
+            _lightStateKeyCache[key] = stateKey;
+            return stateKey;
         }
     }
 }
