@@ -104,7 +104,7 @@ namespace ItemWearSystem
                 int holdingIdx = inv.holdingItemIdx;
                 // Quality is clamped to 1..6 and becomes 0 for items without quality, so it always
                 // fits the 4 bits it is shifted into below.
-                int qualityInState = held.HasQuality ? Mathf.Clamp((int)held.Quality, 1, 6) : 0;
+                int qualityInState = held.HasQuality ? Mathf.Clamp(held.Quality, 1, 6) : 0;
                 // Packs slot, quality and item type into one int for change detection. For example
                 // slot 2, quality 3, type 500 gives (2<<24) ^ (3<<20) ^ 500 = 33554432 + 3145728 +
                 // 500 = 36700660, and switching slot, quality or item makes a different value and
@@ -242,18 +242,17 @@ namespace ItemWearSystem
             LightDrainProfile profile = ResolveProfileForHeldLight(held, durabilityTarget);
             // Uses the same quality band as the holding state in RunDurabilityTick, so this tick
             // and the reset branch build the same key for a light.
-            int qualityBand = held != null && held.HasQuality ? Mathf.Clamp((int)held.Quality, 1, 6) : 0;
+            int qualityBand = held != null && held.HasQuality ? Mathf.Clamp(held.Quality, 1, 6) : 0;
             string lightKey = BuildLightStateKey(player, profile, inv?.holdingItemIdx ?? -1, qualityBand);
-            bool isHeldChemicalLightOn = IsHeldLightOnForDrain(player, held, durabilityTarget);
+            bool isHeldLightOn = IsHeldLightOnForDrain(player, held, durabilityTarget);
 
             int durabilityMaxUses = ResolveMaxUses(durabilityTarget);
             if (durabilityMaxUses > 0)
             {
                 float pFuelClamped = Mathf.Clamp(durabilityTarget.UseTimes, 0f, durabilityMaxUses);
-                int pFuelRoundedInt = durabilityMaxUses;
                 // Empty means the clamped use count has reached max uses, e.g. max 100 with
                 // UseTimes 100 or more.
-                bool pFuelIsEmpty = pFuelClamped >= pFuelRoundedInt;
+                bool pFuelIsEmpty = pFuelClamped >= durabilityMaxUses;
 
                 if (pFuelIsEmpty)
                 {
@@ -262,7 +261,7 @@ namespace ItemWearSystem
                     bool isToggle = RequiresFlashlightToggleToDrain(durabilityTarget);
                     // Toggle-driven lights only try to refuel while switched on; other lights try
                     // whenever the player carries usable fuel.
-                    bool tryRefuel = drainAuthority && playerCanRefuel && (!isToggle || isHeldChemicalLightOn);
+                    bool tryRefuel = drainAuthority && playerCanRefuel && (!isToggle || isHeldLightOn);
                     // Refuel attempts are throttled to at most one per 0.35 seconds per light key.
                     if (tryRefuel && LastRefuelAttemptByLightKey.TryGetValue(lightKey, out float lastAttempt) &&
                         (now - lastAttempt) < 0.35f)
@@ -285,7 +284,7 @@ namespace ItemWearSystem
                         return;
                     }
 
-                    if (drainAuthority && (isHeldChemicalLightOn || !isToggle) && playerCanRefuel)
+                    if (drainAuthority && (isHeldLightOn || !isToggle) && playerCanRefuel)
                     {
                         LastDrainByLightKey[lightKey] = now;
                     }
@@ -313,12 +312,12 @@ namespace ItemWearSystem
                 // clears transforms).
                 if (allowVisuals && player is EntityPlayerLocal rigPlayerIdle && held != null && durabilityTarget != null &&
                     IsHandheldFlameRigKind(ResolveProfileForAnyLight(durabilityTarget).Kind) &&
-                    (!RequiresFlashlightToggleToDrain(durabilityTarget) || isHeldChemicalLightOn))
+                    (!RequiresFlashlightToggleToDrain(durabilityTarget) || isHeldLightOn))
                 {
                     EnsureHandheldFlameRigVisualsEnabled(rigPlayerIdle, held, durabilityTarget);
                 }
 
-                if (allowVisuals && player is EntityPlayerLocal localLightIdle && isHeldChemicalLightOn &&
+                if (allowVisuals && player is EntityPlayerLocal localLightIdle && isHeldLightOn &&
                     IsMeleeHandheldFlashlight(held) && Mathf.Clamp(durabilityTarget.UseTimes, 0f, durabilityMaxUses) < durabilityMaxUses)
                 {
                     EnsureHandheldFlashlightVisualsEnabled(localLightIdle, held);
@@ -334,7 +333,7 @@ namespace ItemWearSystem
 
             // A toggle light that is switched off keeps its last drain time at now, so switching
             // it on later does not charge for the time it was off.
-            if (RequiresFlashlightToggleToDrain(durabilityTarget) && !isHeldChemicalLightOn)
+            if (RequiresFlashlightToggleToDrain(durabilityTarget) && !isHeldLightOn)
             {
                 LastDrainByLightKey[lightKey] = Time.realtimeSinceStartup;
                 return;
@@ -398,12 +397,12 @@ namespace ItemWearSystem
                 return;
             }
 
-            bool headlampOn = IsItemValueActivated(modIv);
+            bool modOn = IsItemValueActivated(modIv);
             LightDrainProfile profile = ResolveProfileForAnyLight(modIv);
             if (profile == null) return;
 
             string drainKey = BuildHelmetAttachmentDrainKey(player, profile, equipSlotIndex, modIndex);
-            if (!headlampOn)
+            if (!modOn)
             {
                 // Holding the drain time at now while the mod is off means switching it on starts
                 // a fresh interval.
@@ -603,14 +602,14 @@ namespace ItemWearSystem
                     out ItemValue[] slots,
                     out int headEquipmentSlotIndex,
                     out ItemValue head,
-                    out ItemValue[] clothingHeadMods,
-                    out int clothingHeadLightModIdx,
+                    out ItemValue[] helmetMods,
+                    out int helmetModIndex,
                     out ItemValue helmetLightMod,
-                    out int clothingLightScanEqIdx,
-                    out ItemValue clothingHeadDefaultLightMod,
-                    out ItemValue[] clothingEquipMods,
-                    out int clothingEquipDefaultLightModIdx,
-                    out ItemValue clothingEquipDefaultLight))
+                    out int nvgSlotIndex,
+                    out ItemValue nvgEquipped,
+                    out ItemValue[] nvgMods,
+                    out int nvgModIndex,
+                    out ItemValue nvgMod))
             {
                 // The skip record is stored on both paths, so the cache always reflects the latest
                 // head items and mod signature.
@@ -634,20 +633,20 @@ namespace ItemWearSystem
 
             float now = Time.realtimeSinceStartup;
             bool headlampOn = helmetLightMod != null && IsHelmetLightOnForDrain(helmetLightMod);
-            bool nvgOn = clothingEquipDefaultLight != null && IsNVGLightOnForDrain(clothingEquipDefaultLight);
+            bool nvgOn = nvgMod != null && IsNVGLightOnForDrain(nvgMod);
             // With both lights off, both timers are synced to now so neither drains a burst when
             // switched back on.
             if (!headlampOn && !nvgOn)
             {
                 SyncHelmetAttachmentIdleDrainKey(player, helmetLightMod, headEquipmentSlotIndex,
-                    clothingHeadLightModIdx, now);
-                SyncHelmetAttachmentIdleDrainKey(player, clothingEquipDefaultLight, clothingLightScanEqIdx,
-                    clothingEquipDefaultLightModIdx, now);
+                    helmetModIndex, now);
+                SyncHelmetAttachmentIdleDrainKey(player, nvgMod, nvgSlotIndex,
+                    nvgModIndex, now);
                 return;
             }
 
             // The headlamp is ticked only when all four of its location values were found.
-            if (helmetLightMod != null && clothingHeadMods != null && headEquipmentSlotIndex >= 0 && clothingHeadLightModIdx >= 0)
+            if (helmetLightMod != null && helmetMods != null && headEquipmentSlotIndex >= 0 && helmetModIndex >= 0)
             {
                 RunSingleHelmetAttachmentDurabilityTick(
                     player,
@@ -657,8 +656,8 @@ namespace ItemWearSystem
                     slots,
                     headEquipmentSlotIndex,
                     head,
-                    clothingHeadMods,
-                    clothingHeadLightModIdx,
+                    helmetMods,
+                    helmetModIndex,
                     helmetLightMod,
                     isHelmetLight: true,
                     now);
@@ -666,7 +665,7 @@ namespace ItemWearSystem
 
             // The night-vision entry is ticked with the mod array and slot index found by the
             // clothing scan, kept separate from the headlamp's.
-            if (clothingEquipDefaultLight != null && clothingEquipMods != null && clothingLightScanEqIdx >= 0 && clothingEquipDefaultLightModIdx >= 0)
+            if (nvgMod != null && nvgMods != null && nvgSlotIndex >= 0 && nvgModIndex >= 0)
             {
                 RunSingleHelmetAttachmentDurabilityTick(
                     player,
@@ -674,11 +673,11 @@ namespace ItemWearSystem
                     allowVisuals,
                     drainAuthority,
                     slots,
-                    clothingLightScanEqIdx,
-                    clothingHeadDefaultLightMod,
-                    clothingEquipMods,
-                    clothingEquipDefaultLightModIdx,
-                    clothingEquipDefaultLight,
+                    nvgSlotIndex,
+                    nvgEquipped,
+                    nvgMods,
+                    nvgModIndex,
+                    nvgMod,
                     isHelmetLight: false,
                     now);
             }
@@ -938,7 +937,7 @@ namespace ItemWearSystem
                 profile,
                 player?.inventory?.holdingItemIdx ?? -1,
                 holdingStack?.itemValue != null && holdingStack.itemValue.HasQuality
-                    ? Mathf.Clamp((int)holdingStack.itemValue.Quality, 1, 6)
+                    ? Mathf.Clamp(holdingStack.itemValue.Quality, 1, 6)
                     : 0);
 
             int maxUses = ResolveMaxUses(target);

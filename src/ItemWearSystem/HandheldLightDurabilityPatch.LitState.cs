@@ -219,15 +219,15 @@ namespace ItemWearSystem
                 return;
             }
 
-            int maxToggle = ResolveMaxUses(flameTarget);
-            if (maxToggle > 0)
+            int maxUses = ResolveMaxUses(flameTarget);
+            if (maxUses > 0)
             {
                 // UseTimes is clamped to [0, max], and reaching max means exhausted. For example,
                 // with max 100 and UseTimes 130 the charge clamps to 100, so the empty-hand
                 // visuals are enforced instead of relighting the flame. When max is 0 or less, the
                 // exhaustion test is skipped.
-                var cb = Mathf.Clamp(flameTarget.UseTimes, 0f, (float)maxToggle);
-                if (cb >= ((float)maxToggle) - 0f)
+                var curBurn = Mathf.Clamp(flameTarget.UseTimes, 0f, maxUses);
+                if (curBurn >= maxUses)
                 {
                     var profExhausted = ResolveProfileForHeldLight(heldRootIv, flameTarget);
                     EnforceEmptyHandLightVisuals(player, heldRootIv, flameTarget, profExhausted);
@@ -391,10 +391,10 @@ namespace ItemWearSystem
                 int straightLineMax = ResolveMaxUses(durabilityTarget);
                 if (straightLineMax > 0)
                 {
-                    var straightLineBurnCharge = Mathf.Clamp(durabilityTarget.UseTimes, 0f, (float)straightLineMax);
+                    var straightLineBurnCharge = Mathf.Clamp(durabilityTarget.UseTimes, 0f, straightLineMax);
                     // An exhausted light never counts as on. For example, with max 50 and UseTimes
                     // 50 this returns false before any visual check.
-                    if (straightLineBurnCharge >= ((float)straightLineMax) - 0f) return false;
+                    if (straightLineBurnCharge >= straightLineMax) return false;
                 }
                 if (player is EntityPlayerLocal localStraightLine)
                 {
@@ -531,8 +531,8 @@ namespace ItemWearSystem
                 prefetch.WinningHintIndex >= 0 &&
                 prefetch.WinningHintIndex < fn)
             {
-                Transform winNar = FindFlameSubTransform(heldRoot, FlameRootNameWorkList[prefetch.WinningHintIndex]);
-                if (SubtreeHasActiveHandheldFlameRigVisual(winNar))
+                Transform winningRoot = FindFlameSubTransform(heldRoot, FlameRootNameWorkList[prefetch.WinningHintIndex]);
+                if (SubtreeHasActiveHandheldFlameRigVisual(winningRoot))
                 {
                     return true;
                 }
@@ -691,9 +691,9 @@ namespace ItemWearSystem
 
             int chMax = ResolveMaxUses(target);
             if (chMax <= 0) return;
-            var curBurn = Mathf.Clamp(target.UseTimes, 0f, (float)chMax);
+            var curBurn = Mathf.Clamp(target.UseTimes, 0f, chMax);
             // An exhausted candle is re-equipped but not relit.
-            if (curBurn >= ((float)chMax) - 0f) return;
+            if (curBurn >= chMax) return;
 
             EnsureHandheldFlameRigVisualsEnabled(local, heldStack.itemValue, target);
         }
@@ -714,8 +714,8 @@ namespace ItemWearSystem
 
             int chMax = ResolveMaxUses(flameTarget);
             if (chMax <= 0) return;
-            var curBurn = Mathf.Clamp(flameTarget.UseTimes, 0f, (float)chMax);
-            if (curBurn >= ((float)chMax) - 0f) return;
+            var curBurn = Mathf.Clamp(flameTarget.UseTimes, 0f, chMax);
+            if (curBurn >= chMax) return;
 
             int entityId = player.entityId;
             int heldRootHash = RuntimeHelpers.GetHashCode(heldRoot);
