@@ -272,16 +272,16 @@ namespace ItemWearSystem {
 
                     // A mod matching both slots contributes both the flashlight and the laser name
                     // sets.
-                    bool isFlashModMaybeNoCraftIntent = ModMatchesGunFlashlightSlot(mod);
-                    bool isLaserModMaybeNoCraftIntent = ModMatchesGunLaserSlot(mod);
-                    if (isFlashModMaybeNoCraftIntent || isLaserModMaybeNoCraftIntent) {
+                    bool isFlashlightMod = ModMatchesGunFlashlightSlot(mod);
+                    bool isLaserMod = ModMatchesGunLaserSlot(mod);
+                    if (isFlashlightMod || isLaserMod) {
                         AddConfiguredLightNamesFromItem(mod, seen);
 
-                        if (isFlashModMaybeNoCraftIntent) {
+                        if (isFlashlightMod) {
                             AddThirdPartyGunFlashlightTransformLeaves(seen);
                         }
 
-                        if (isLaserModMaybeNoCraftIntent) {
+                        if (isLaserMod) {
                             AddThirdPartyGunLaserTransformLeaves(seen);
                         }
                     }

@@ -133,8 +133,7 @@ public static partial class HandheldLightDurabilityPatch
     {
         // Unlike CommitHoldingStackLight, this always writes the slot and re-equips, so the held
         // model is rebuilt; the refuel path uses it.
-        int slot = inv.holdingItemIdx;
-        inv.SetItem(slot, holdingStack);
+        inv.SetItem(inv.holdingItemIdx, holdingStack);
         ReequipHeld(inv);
         inv.CallOnToolbeltChangedInternal();
     }
@@ -179,8 +178,7 @@ public static partial class HandheldLightDurabilityPatch
         if (target == null || !IsHandheldFlameRigKind(ResolveProfileForAnyLight(target).Kind))
             return;
 
-        HandheldLightDurabilityPatch.LightDrainProfile s = ResolveProfileForHeldLight(iv, target);
-        ((EntityAlive)local).SetCVar(GetLightCVarName(s), 0f);
+        local.SetCVar(GetLightCVarName(ResolveProfileForHeldLight(iv, target)), 0f);
         EnsureHandheldFlameRigVisualsEnabled(local, iv, target);
 
         // A candle with uses left, meaning UseTimes is below the cap by more than 1e-6, gets an
@@ -188,7 +186,7 @@ public static partial class HandheldLightDurabilityPatch
         if (IsDrainProfileCandle(target))
         {
             int mx = ResolveMaxUses(target);
-            if (mx > 0 && Mathf.Clamp(target.UseTimes, 0f, (float)mx) < mx - 1e-6f)
+            if (mx > 0 && Mathf.Clamp(target.UseTimes, 0f, mx) < mx - 1e-6f)
                 ScheduleCandleHeldAttachmentRefresh(local);
         }
     }
@@ -242,7 +240,7 @@ public static partial class HandheldLightDurabilityPatch
                     durabilityTarget.UseTimes = z;
                 holdingStack.itemValue = heldRoot;
                 // Committing with a re-equip rebuilds the held visuals after the refill.
-                CommitHoldingStack(((EntityAlive)player).inventory, holdingStack);
+                CommitHoldingStack(player.inventory, holdingStack);
                 // Starts the cooldown that CanConsumeFuelNow checks for this lightKey.
                 MarkFuelConsumed(player, lightKey);
                 // The fault roll runs after the fuel is spent, so a fault here returns false even
@@ -571,10 +569,10 @@ public static partial class HandheldLightDurabilityPatch
         // after the block is used.
         if (FuelPlacedSyncIdentifiers.TryResolveHeldFuelItemValueFromPlacedBlock(
                 blockValue,
-                out ItemValue fuelBlockDiscovery) &&
-            fuelBlockDiscovery?.ItemClass != null)
+                out ItemValue heldItemForBlock) &&
+            heldItemForBlock?.ItemClass != null)
         {
-            blockItemTemplate = fuelBlockDiscovery.ItemClass;
+            blockItemTemplate = heldItemForBlock.ItemClass;
         }
         else
             blockItemTemplate = ItemClass.GetItem(blockValue.Block.GetBlockName())?.ItemClass;
@@ -615,8 +613,8 @@ public static partial class HandheldLightDurabilityPatch
             if (fuel?.ItemClass == null || fuel.IsEmpty())
                 continue;
 
-            float accWear = 0f;
-            int accQ = 0;
+            float firstWear = 0f;
+            int firstQuality = 0;
             bool anyRemoved = false;
             for (int k = 0; k < consumeCount; k++)
             {
@@ -626,16 +624,16 @@ public static partial class HandheldLightDurabilityPatch
                 // Only the first removed unit's wear and quality are reported.
                 if (k == 0)
                 {
-                    accWear = w;
-                    accQ = q;
+                    firstWear = w;
+                    firstQuality = q;
                 }
             }
 
             if (!anyRemoved)
                 continue;
 
-            consumedWearFraction = accWear;
-            consumedQuality = accQ;
+            consumedWearFraction = firstWear;
+            consumedQuality = firstQuality;
             usedFuelName = fuelNames[fi];
             return true;
         }
@@ -789,8 +787,8 @@ public static partial class HandheldLightDurabilityPatch
         {
             if (t == null)
                 continue;
-            string q = t.gameObject?.name ?? string.Empty;
-            if (q.IndexOf(name, StringComparison.OrdinalIgnoreCase) < 0)
+            string objectName = t.gameObject?.name ?? string.Empty;
+            if (objectName.IndexOf(name, StringComparison.OrdinalIgnoreCase) < 0)
                 continue;
             if (best == null || best.IsChildOf(t))
                 best = t;
