@@ -195,31 +195,31 @@ namespace ItemWearSystem
             // q. A missing, null or non-positive result falls through to the later branches.
             if (FuelPlacedSyncIdentifiers.ItemNameIsWallFuelLightBlockItem(itemValue.ItemClass.Name)
                 && LightDurabilityShared.TryGetDegradationMaxRaw(itemValue.ItemClass, out raw)
-                && LightDurabilityShared.GetTierDegradationMax(raw.Split(','), q) is int wfuelMaxV
-                && wfuelMaxV > 0)
+                && LightDurabilityShared.GetTierDegradationMax(raw.Split(','), q) is int wallFuelMax
+                && wallFuelMax > 0)
             {
-                _maxUsesCache[key] = wfuelMaxV;
-                return wfuelMaxV;
+                _maxUsesCache[key] = wallFuelMax;
+                return wallFuelMax;
             }
 
             if (ShouldApplyLightWearDegradationMax(itemValue))
             {
                 if (LightDurabilityShared.TryGetDegradationMaxRaw(itemValue.ItemClass, out string raw2))
                 {
-                    int qQ = q;
+                    int tierQuality = q;
                     // This lookup writes quality 1 back into an item stored with quality below 1,
                     // so the tier entry and later reads agree with the clamped key.
                     if (itemValue.Quality < 1)
                     {
-                        itemValue.Quality = (ushort)1;
-                        qQ = 1;
+                        itemValue.Quality = 1;
+                        tierQuality = 1;
                     }
 
-                    if (LightDurabilityShared.GetTierDegradationMax(raw2.Split(','), qQ) is int wearMaxNormalized
-                        && wearMaxNormalized > 0)
+                    if (LightDurabilityShared.GetTierDegradationMax(raw2.Split(','), tierQuality) is int tierMax
+                        && tierMax > 0)
                     {
-                        _maxUsesCache[key] = wearMaxNormalized;
-                        return wearMaxNormalized;
+                        _maxUsesCache[key] = tierMax;
+                        return tierMax;
                     }
                 }
             }
@@ -291,7 +291,7 @@ namespace ItemWearSystem
             else if (iv.HasQuality)
             {
                 // With no placed quality, an item that has quality is reset to 1.
-                iv.Quality = (ushort)1;
+                iv.Quality = 1;
             }
 
             // A positive storedMax takes priority over the resolved limit. For example, fraction
@@ -335,7 +335,7 @@ namespace ItemWearSystem
             }
 
             float clampedUse = UnityEngine.Mathf.Clamp(target.UseTimes, 0f, maxUses);
-            return clampedUse >= maxUses - 0f;
+            return clampedUse >= maxUses;
         }
 
         /// <summary>

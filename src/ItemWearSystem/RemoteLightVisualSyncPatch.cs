@@ -186,17 +186,17 @@ namespace ItemWearSystem
 
             // Each flag is true when its cvar is at least 1, and a true flag means the matching
             // visual is hidden.
-            bool torchOn    = __instance.GetCVar("TorchOff")          >= 1f;
-            bool candleOn   = __instance.GetCVar("CandleOff")         >= 1f;
-            bool bsOn       = __instance.GetCVar("BurningShaftOff")   >= 1f;
-            bool flashlightOn = __instance.GetCVar("HeldFlashlightOff") >= 1f;
-            bool gunFlashlightOn = __instance.GetCVar("GunFlashlightOff") >= 1f;
-            bool gunLaserOn  = __instance.GetCVar("GunLaserOff")      >= 1f;
-            bool helmetOn   = __instance.GetCVar("HelmetLightOff")    >= 1f;
+            bool torchOff    = __instance.GetCVar("TorchOff")          >= 1f;
+            bool candleOff   = __instance.GetCVar("CandleOff")         >= 1f;
+            bool burningShaftOff = __instance.GetCVar("BurningShaftOff")   >= 1f;
+            bool flashlightOff = __instance.GetCVar("HeldFlashlightOff") >= 1f;
+            bool gunFlashlightOff = __instance.GetCVar("GunFlashlightOff") >= 1f;
+            bool gunLaserOff  = __instance.GetCVar("GunLaserOff")      >= 1f;
+            bool helmetOff   = __instance.GetCVar("HelmetLightOff")    >= 1f;
 
             // Returning before GetOrCreateCache means players with nothing to hide, and nothing
             // hidden before, never get a cache or a transform search.
-            if (!torchOn && !candleOn && !bsOn && !flashlightOn && !gunFlashlightOn && !gunLaserOn && !helmetOn &&
+            if (!torchOff && !candleOff && !burningShaftOff && !flashlightOff && !gunFlashlightOff && !gunLaserOff && !helmetOff &&
                 !_entityCaches.ContainsKey(id))
                 return;
 
@@ -204,13 +204,13 @@ namespace ItemWearSystem
             if (NeedsReResolve(cache, root, now))
                 ResolveTransforms(cache, root, now);
 
-            if (helmetOn)
+            if (helmetOff)
                 __instance.SetPartActive("HeadLight", false);
             else if (cache.HeadLightHidden)
                 __instance.SetPartActive("HeadLight", true);
-            cache.HeadLightHidden = helmetOn;
+            cache.HeadLightHidden = helmetOff;
 
-            if (torchOn || candleOn || bsOn)
+            if (torchOff || candleOff || burningShaftOff)
             {
                 Transform[] flames = cache.FlameTransforms;
                 for (int i = 0; i < flames.Length; i++)
@@ -240,7 +240,7 @@ namespace ItemWearSystem
             }
 
             // Held and gun flashlights share one transform list, so either flag hides every match.
-            if (flashlightOn || gunFlashlightOn)
+            if (flashlightOff || gunFlashlightOff)
             {
                 Transform[] lights = cache.FlashlightTransforms;
                 for (int i = 0; i < lights.Length; i++)
@@ -258,7 +258,7 @@ namespace ItemWearSystem
                 ShowAgain(cache.HiddenFlashlights);
             }
 
-            if (gunLaserOn)
+            if (gunLaserOff)
             {
                 Transform lt = cache.LaserTransform;
                 if (lt != null && lt.gameObject.activeSelf)
@@ -268,10 +268,9 @@ namespace ItemWearSystem
                 }
 
                 // Disable every LineRenderer under the combo gun model.
-                const string ComboGunRootName = "m9flashlightlasercombo";
                 // The combo gun is searched for on every pass instead of being cached, so a model
                 // that appears between lookups is still found.
-                Transform comboGun = GameUtils.FindDeepChild(root, ComboGunRootName);
+                Transform comboGun = GameUtils.FindDeepChild(root, HandheldLightDurabilityPatch.ThirdPartyFlashlightLaserComboMeshName);
                 if (comboGun != null)
                 {
                     LineRenderer[] comboLines = comboGun.GetComponentsInChildren<LineRenderer>(true);
