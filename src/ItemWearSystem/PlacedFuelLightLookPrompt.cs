@@ -367,8 +367,7 @@ namespace ItemWearSystem
             }
 
             // Colour tags in front of the text are skipped before checking for the marker.
-            string inner = SkipLeadingNguiOpenTags(text);
-            return inner.StartsWith(StatusMarker, StringComparison.Ordinal);
+            return SkipLeadingNguiOpenTags(text).StartsWith(StatusMarker, StringComparison.Ordinal);
         }
 
         private static string FormatStatusLine(BlockValue bv, TileEntityPlacedFuelLight te, bool depleted)
@@ -385,8 +384,7 @@ namespace ItemWearSystem
                 if (isBattery)
                 {
                     string requiredName;
-                    bool hasRequired = TryGetPrimaryFuelDisplayName(bv.Block, out requiredName);
-                    if (hasRequired)
+                    if (TryGetPrimaryFuelDisplayName(bv.Block, out requiredName))
                     {
                         string fmt = LocOr("placedFuelLightBatteryEmptyWithItem", "Battery {0}, insert {1} (E).");
                         return string.Format(CultureInfo.InvariantCulture, fmt, emptyLabel, requiredName);
@@ -449,9 +447,8 @@ namespace ItemWearSystem
                 return text;
             }
 
-            string hex = ToNguiHex(color);
             // The [-] tag closes the colour so the rest of the prompt keeps its own colouring.
-            return "[" + hex + "]" + text + "[-]";
+            return "[" + ToNguiHex(color) + "]" + text + "[-]";
         }
 
         private static string ToNguiHex(Color c)

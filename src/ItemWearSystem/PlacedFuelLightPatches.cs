@@ -203,11 +203,11 @@ internal static class BlockLanternBatteryRefuelActivateShared
 
         // Read once before branching, because both the take branch and the refuel branch depend on
         // the light being depleted.
-        var wearEmpty = PlacedLightBlockTracker.IsLanternBatteryDepletedAt(blockPos, blockValue);
+        var depleted = PlacedLightBlockTracker.IsLanternBatteryDepletedAt(blockPos, blockValue);
         if (IsTakeCommand(commandName))
         {
             // Take on a lit light is left to the game's own handling.
-            if (!wearEmpty)
+            if (!depleted)
             {
                 return true;
             }
@@ -217,7 +217,7 @@ internal static class BlockLanternBatteryRefuelActivateShared
             return false;
         }
 
-        if (wearEmpty)
+        if (depleted)
         {
             // A null or empty command comes from the four-argument overload, so plain activation
             // of a depleted light also tries a refuel.
@@ -340,8 +340,8 @@ public static class BlockFuelLightGetActivationCommandsPatch
     /// </summary>
     private static readonly BlockActivationCommand[] RefuelThenTake =
     {
-        new("refuel", "campfire", true),
-        new("take", "hand", true)
+        new(BlockLanternBatteryRefuelActivateShared.RefuelCommand, "campfire", true),
+        new(BlockLanternBatteryRefuelActivateShared.TakeCommand, "hand", true)
     };
 
     private static void Postfix(

@@ -663,7 +663,7 @@ namespace ItemWearSystem
                 // item of quality 8 with no placed quality picks tier 6.
                 var qForTier = placedQuality > 0
                     ? placedQuality
-                    : (iv.HasQuality ? Mathf.Clamp((int)iv.Quality, 1, 6) : 1);
+                    : (iv.HasQuality ? Mathf.Clamp(iv.Quality, 1, 6) : 1);
                 var tierMax = LightDurabilityShared.GetTierDegradationMax(
                     degStr.Split(new[] { ',' }),
                     qForTier > 0 ? qForTier : 1);
@@ -1093,14 +1093,14 @@ namespace ItemWearSystem
             // empty-cell checks.
             BindLightLodBedsAt(world, pos);
             SetBlockEntityLightLods(world, pos, enabled: false);
-            KillHeatMapMainLightSubtree(world, pos);
+            KillAllBlockEntityLights(world, pos);
         }
 
         /// <summary>
         /// Switches off every LightLOD and Light under the block entity, inactive ones included,
         /// starting with the child named MainLight searched deep and then as a direct child.
         /// </summary>
-        private static void KillHeatMapMainLightSubtree(World world, Vector3i pos)
+        private static void KillAllBlockEntityLights(World world, Vector3i pos)
         {
             var chunk = world.GetChunkFromWorldPos(pos) as Chunk;
             if (chunk == null)
