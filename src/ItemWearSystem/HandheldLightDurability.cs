@@ -642,7 +642,7 @@ namespace ItemWearSystem
 
                 if (particlesOnlyFlame)
                 {
-                    HandheldLightDurabilityPatch.DisableFlameVisualEffectsOnlyPublic(flameRoot);
+                    HandheldLightDurabilityPatch.DisableFlameVisualEffectsOnly(flameRoot);
                 }
                 else
                 {
@@ -924,7 +924,7 @@ namespace ItemWearSystem
                 }
             }
 
-            if (HandheldLightDurabilityPatch.ShouldApplyLightWearDegradationMaxPublic(item) &&
+            if (HandheldLightDurabilityPatch.ShouldApplyLightWearDegradationMax(item) &&
                 LightDurabilityShared.TryGetDegradationMaxRaw(item.ItemClass, out string wearDeg))
             {
                 int wearQuality = quality > 0 ? quality : 1;
@@ -947,7 +947,7 @@ namespace ItemWearSystem
             }
 
             bool isLightItem = HandheldLightDurabilityPatchResolve.IsLight(item);
-            if (!isLightItem && !HandheldLightDurabilityPatch.ItemClassHasLightWearFuelXmlPublic(item.ItemClass))
+            if (!isLightItem && !HandheldLightDurabilityPatch.ItemClassHasLightWearFuelXml(item.ItemClass))
             {
                 return -1;
             }
@@ -1028,7 +1028,7 @@ namespace ItemWearSystem
                 return false;
             }
 
-            if (HandheldLightDurabilityPatch.ItemClassHasLightWearFuelXmlPublic(ic))
+            if (HandheldLightDurabilityPatch.ItemClassHasLightWearFuelXml(ic))
             {
                 return true;
             }

@@ -72,7 +72,7 @@ namespace ItemWearSystem
         }
 
         /// <summary>True if this item class declares any light-drain XML property (drain per tick, drain interval or light kind).</summary>
-        private static bool ItemClassHasLightWearFuelXml(ItemClass ic)
+        internal static bool ItemClassHasLightWearFuelXml(ItemClass ic)
         {
             // A class without a property table can never declare the drain keys, so false is
             // returned without caching.
@@ -96,12 +96,10 @@ namespace ItemWearSystem
             return result;
         }
 
-        internal static bool ItemClassHasLightWearFuelXmlPublic(ItemClass ic) => ItemClassHasLightWearFuelXml(ic);
-
         /// <summary>
         /// Whether the quality-tier light-wear maximum used by <see cref="ResolveMaxUses"/> applies to this item.
         /// </summary>
-        private static bool ShouldApplyLightWearDegradationMax(ItemValue item)
+        internal static bool ShouldApplyLightWearDegradationMax(ItemValue item)
         {
             // The checks run in order and the first match decides. Held-light exclusions and wall
             // fuel light block items return false; wall items get their limit from the separate
@@ -140,9 +138,6 @@ namespace ItemWearSystem
 
             return false;
         }
-
-        internal static bool ShouldApplyLightWearDegradationMaxPublic(ItemValue item) =>
-            ShouldApplyLightWearDegradationMax(item);
 
         internal static int LightWearQualityForMaxCache(ItemValue itemValue)
         {

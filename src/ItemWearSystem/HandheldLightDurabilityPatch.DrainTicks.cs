@@ -689,11 +689,6 @@ namespace ItemWearSystem
         //
         // =====================================================================
 
-        internal static bool LooksLikeLightCapableItemPublic(ItemValue itemValue)
-        {
-            return LooksLikeLightCapableItem(itemValue);
-        }
-
         /// <summary>
         /// Root held stack can take Oil/Biofuel burn-down (inherent fuel light, or a mod that defines a light source).
         /// </summary>

@@ -21,7 +21,7 @@ namespace ItemWearSystem
     public static partial class HandheldLightDurabilityPatch
     {
         /// <summary>True when the item itself or any of its modifications is a fuel-wear light.</summary>
-        private static bool LooksLikeLightCapableItem(ItemValue itemValue)
+        internal static bool LooksLikeLightCapableItem(ItemValue itemValue)
         {
             // The root item is checked first, so a light item returns without scanning its
             // modifications.
@@ -793,11 +793,6 @@ namespace ItemWearSystem
             string leaf = slash >= 0 ? normalized.Substring(slash + 1) : normalized;
             return string.Equals(leaf, "lightSource", StringComparison.OrdinalIgnoreCase);
         }
-
-        /// <summary>
-        /// Exposes DisableFlameVisualEffectsOnly to other internal callers.
-        /// </summary>
-        internal static void DisableFlameVisualEffectsOnlyPublic(Transform t) => DisableFlameVisualEffectsOnly(t);
 
         internal static bool IsHandheldFlameRigDurabilityTarget(ItemValue v) =>
             v != null && IsHandheldFlameRigKind(ResolveProfileForAnyLight(v).Kind);

@@ -903,7 +903,7 @@ public static partial class HandheldLightDurabilityPatch
     }
 
     /// <summary>只关点光+粒子，**不** SetActive(false) 整树。</summary>
-    static void DisableFlameVisualEffectsOnly(Transform t)
+    internal static void DisableFlameVisualEffectsOnly(Transform t)
     {
         // Unlike DisableFlameVisualRoot, this also runs on inactive subtrees and leaves every
         // object, particle objects included, active; lights are switched off before particles

@@ -664,15 +664,6 @@ namespace ItemWearSystem
         }
 
         /// <summary>
-        /// Internal pass-through with the same result and caching as
-        /// ItemClassShouldForceHeldLightTierUi.
-        /// </summary>
-        internal static bool ItemClassShouldForceHeldLightTierUiPublic(ItemClass ic)
-        {
-            return ItemClassShouldForceHeldLightTierUi(ic);
-        }
-
-        /// <summary>
         /// True for wall fuel light block items and flame lights (torch, candle, burning shaft),
         /// whose quality number is hidden in the item UI.
         /// </summary>
@@ -898,18 +889,12 @@ namespace ItemWearSystem
         /// <summary>
         /// Sets every CVar in AllLightCvars to 0. A null player is ignored.
         /// </summary>
-        private static void ClearAllLightCvars(EntityPlayer player)
+        internal static void ClearAllLightCvars(EntityPlayer player)
         {
             if (player == null) return;
             var cvars = LightDurabilityConstants.AllLightCvars;
             for (int i = 0; i < cvars.Length; i++)
                 player.SetCVar(cvars[i], 0f);
-        }
-
-        /// <summary>Clears all drain/empty CVars for a player.</summary>
-        internal static void ClearAllLightCvarsPublic(EntityPlayer player)
-        {
-            ClearAllLightCvars(player);
         }
 
         /// <summary>

@@ -570,12 +570,6 @@ namespace ItemWearSystem
             return !string.IsNullOrEmpty(flameStyle) && string.Equals(flameStyle, "true", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal static bool IsCandleStylePlacedFuelLightPublic(Block block, string blockName)
-        {
-            // Gives other classes in this assembly access to the private check.
-            return IsCandleStylePlacedFuelLight(block, blockName);
-        }
-
         private static string FormatRemainingTime(float seconds)
         {
             // Rounds up, so any fraction of a second still counts as one. Example: 75.2 becomes

@@ -433,7 +433,7 @@ public static class BlockPlaceLightTrackPatch
         // Wall light block items and light-capable held items are both snapshotted. Anything else
         // returns with Valid false.
         var isWallBlockItem = FuelPlacedSyncIdentifiers.ItemNameIsWallFuelLightBlockItem(iv.ItemClass?.Name);
-        if (!isWallBlockItem && !HandheldLightDurabilityPatch.LooksLikeLightCapableItemPublic(iv))
+        if (!isWallBlockItem && !HandheldLightDurabilityPatch.LooksLikeLightCapableItem(iv))
         {
             return;
         }
