@@ -51,12 +51,12 @@ namespace ItemWearSystem
         /// <summary>
         /// The jack-o'-lantern item, which places the plain jack-o'-lantern block.
         /// </summary>
-        private const string JackOLanternItemName = "decoPumpkinJackOLantern";
+        internal const string JackOLanternItemName = "decoPumpkinJackOLantern";
 
         /// <summary>
         /// The block that the placement patch puts in the world instead of the plain one.
         /// </summary>
-        private const string JackOLanternPlacedBlockName = "decoPumpkinJackOLantern_player";
+        internal const string JackOLanternPlacedBlockName = "decoPumpkinJackOLantern_player";
 
         /// <summary>Any torch name asks for the unlit stick when it burns out.</summary>
         private const string TorchToken = "torch";
@@ -68,7 +68,7 @@ namespace ItemWearSystem
         /// Drain per tick of a placed light whose item gives no positive value; the same 100 that
         /// ResolvePlacedBurnParams and the tile entity use for every placed kind.
         /// </summary>
-        private const float PlacedDefaultDrainPerTick = 100f;
+        internal const float PlacedDefaultDrainPerTick = 100f;
 
         /// <summary>
         /// What a name stands for; one name can carry several flags, e.g. a torch name is both a

@@ -791,7 +791,7 @@ namespace ItemWearSystem
 
             // Only the local player can push the drain-rate cvar; for other players it stays as it
             // is and GetLightDrainForElapsedTicks falls back to 1.
-            if (player.GetCVar("$LightDrainPerSecond") <= 0f)
+            if (player.GetCVar(LightDurabilityShared.LightDrainPerSecondCvar) <= 0f)
             {
                 if (player is EntityPlayerLocal localPlayer)
                 {
@@ -822,10 +822,10 @@ namespace ItemWearSystem
             }
 
             EnsureLightDrainCvar(player);
-            float drainPerSecond = player?.GetCVar("$LightDrainPerSecond") ?? 0f;
+            float drainPerSecond = player?.GetCVar(LightDurabilityShared.LightDrainPerSecondCvar) ?? 0f;
             if (drainPerSecond <= 0f)
             {
-                drainPerSecond = 1f;
+                drainPerSecond = LightDurabilityShared.LightDrainPerSecond;
             }
 
             return drainPerSecond * elapsedTicks;
@@ -881,7 +881,7 @@ namespace ItemWearSystem
         /// </summary>
         internal static float GetDrainPerTickForPlacedFuelLightStack(ItemValue itemValue)
         {
-            if (itemValue?.ItemClass == null) return 100f;
+            if (itemValue?.ItemClass == null) return FuelPlacedSyncIdentifiers.PlacedDefaultDrainPerTick;
             if (TryGetItemPropertyStringAny(
                     itemValue.ItemClass, PropDrainPerTickKeys, out string dptRaw) &&
                 float.TryParse(dptRaw, NumberStyles.Float, CultureInfo.InvariantCulture, out float dpt) &&

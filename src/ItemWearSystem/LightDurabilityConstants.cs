@@ -61,6 +61,6 @@ namespace ItemWearSystem
         /// per-second drain rate, which the next tick publishes again.
         /// </summary>
         internal static readonly string[] AllLightCvars =
-            AllHeldLightCvars.Concat(new[] { "HelmetLightOff", "NVGOff", "$LightDrainPerSecond" }).ToArray();
+            AllHeldLightCvars.Concat(new[] { "HelmetLightOff", "NVGOff", LightDurabilityShared.LightDrainPerSecondCvar }).ToArray();
     }
 }

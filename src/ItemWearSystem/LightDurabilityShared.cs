@@ -14,18 +14,18 @@ namespace ItemWearSystem
     internal static class LightDurabilityShared
     {
         /// <summary>Item property holding the comma list of max uses per quality tier.</summary>
-        private const string DegradationMaxProperty = "DegradationMax";
+        internal const string DegradationMaxProperty = "DegradationMax";
 
         /// <summary>
         /// Player cvar the drain loop reads when a light's profile has no drain per tick.
         /// </summary>
-        private const string LightDrainPerSecondCvar = "$LightDrainPerSecond";
+        internal const string LightDrainPerSecondCvar = "$LightDrainPerSecond";
 
         /// <summary>
         /// One use per second: the drain loop's DrainPerTick of 1, and the rate it assumes while
         /// the cvar is 0.
         /// </summary>
-        private const float LightDrainPerSecond = 1f;
+        internal const float LightDrainPerSecond = 1f;
 
         /// <summary>
         /// Reads DegradationMax from the item class, or from the block a block item places. False,

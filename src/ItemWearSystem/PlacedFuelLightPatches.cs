@@ -495,7 +495,7 @@ public static class BlockPlaceLightTrackPatch
         if (world != null && placedBlock.Block != null &&
             string.Equals(placedBlock.Block.GetBlockName(), "decoPumpkinJackOLantern", StringComparison.OrdinalIgnoreCase))
         {
-            var swap = Block.GetBlockByName("decoPumpkinJackOLantern_player", false);
+            var swap = Block.GetBlockByName(FuelPlacedSyncIdentifiers.JackOLanternPlacedBlockName, false);
             if (swap != null)
             {
                 var swapped = new BlockValue((uint)swap.blockID)
@@ -661,10 +661,10 @@ internal static class GameManagerPickupPlacedFuelWearShared
         // swap done at placement. Otherwise the held fuel item resolved from the block wins, then
         // the block's own item. 0 means no item could be resolved.
         if (blockValue.Block != null &&
-            string.Equals(blockValue.Block.GetBlockName(), "decoPumpkinJackOLantern_player",
+            string.Equals(blockValue.Block.GetBlockName(), FuelPlacedSyncIdentifiers.JackOLanternPlacedBlockName,
                 StringComparison.OrdinalIgnoreCase))
         {
-            var jack = ItemClass.GetItem("decoPumpkinJackOLantern", false);
+            var jack = ItemClass.GetItem(FuelPlacedSyncIdentifiers.JackOLanternItemName, false);
             if (jack?.ItemClass != null)
             {
                 return jack.type;

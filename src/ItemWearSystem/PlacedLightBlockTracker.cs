@@ -638,7 +638,7 @@ namespace ItemWearSystem
         internal static void ResolvePlacedBurnParams(BlockValue bv, int placedQuality, out int maxUseTimes, out float drainPerTick, out float drainInterval)
         {
             maxUseTimes = 600;
-            drainPerTick = 100f;
+            drainPerTick = FuelPlacedSyncIdentifiers.PlacedDefaultDrainPerTick;
             drainInterval = 1f;
             if (!FuelPlacedSyncIdentifiers.TryResolveHeldFuelItemValueFromPlacedBlock(bv, out var iv))
             {
@@ -656,7 +656,7 @@ namespace ItemWearSystem
 
             var ic = iv.ItemClass;
             if (ic != null
-                && FuelPlacedSyncIdentifiers.TryGetPropertyStringFromItemOrBlock(ic, "DegradationMax", out var degStr)
+                && FuelPlacedSyncIdentifiers.TryGetPropertyStringFromItemOrBlock(ic, LightDurabilityShared.DegradationMaxProperty, out var degStr)
                 && !string.IsNullOrEmpty(degStr))
             {
                 // Tier order is placedQuality, then the item's quality clamped to 1..6, then 1: an
@@ -716,7 +716,7 @@ namespace ItemWearSystem
 
             if (drainPerTick <= 0f)
             {
-                drainPerTick = 100f;
+                drainPerTick = FuelPlacedSyncIdentifiers.PlacedDefaultDrainPerTick;
             }
 
             if (maxUseTimes <= 0)
@@ -736,7 +736,7 @@ namespace ItemWearSystem
                 return;
             }
 
-            var degStr = block.Properties.GetString("DegradationMax");
+            var degStr = block.Properties.GetString(LightDurabilityShared.DegradationMaxProperty);
             if (!string.IsNullOrEmpty(degStr))
             {
                 // With no placed quality the first tier is used.

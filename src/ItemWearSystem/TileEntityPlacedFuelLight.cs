@@ -131,7 +131,7 @@ namespace ItemWearSystem
             // Non-positive inputs fall back to 600 uses, a drain of 100 per step and one-second
             // steps.
             float maxUse = maxUseTimes > 0 ? maxUseTimes : 600f;
-            float drain = drainPerTick > 0f ? drainPerTick : 100f;
+            float drain = drainPerTick > 0f ? drainPerTick : FuelPlacedSyncIdentifiers.PlacedDefaultDrainPerTick;
             float sec = drainIntervalSeconds > 0f ? drainIntervalSeconds : 1f;
             // Full duration = UseTimes / drain * seconds.
             float fullDuration = (maxUse / drain) * sec;
