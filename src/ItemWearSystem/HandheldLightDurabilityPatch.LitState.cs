@@ -571,14 +571,14 @@ namespace ItemWearSystem
 
             // The probes run in a fixed order, and the first visually active transform ends the
             // search.
-            if (IsTransformOrChildrenVisuallyActive(FindTransformLikeXml(player, "#HeldItemRoot", "gunlaser/gunlaser")))
+            if (IsTransformVisuallyActive(FindTransformLikeXml(player, "#HeldItemRoot", "gunlaser/gunlaser")))
                 return true;
             for (int pi = 0; pi < ThirdPartyGunLaserTransformPaths.Length; pi++)
             {
-                if (IsTransformOrChildrenVisuallyActive(FindTransformLikeXml(player, "#HeldItemRoot", ThirdPartyGunLaserTransformPaths[pi])))
+                if (IsTransformVisuallyActive(FindTransformLikeXml(player, "#HeldItemRoot", ThirdPartyGunLaserTransformPaths[pi])))
                     return true;
             }
-            if (IsTransformOrChildrenVisuallyActive(FindTransformLikeXml(player, "Side", "gun_laser")))
+            if (IsTransformVisuallyActive(FindTransformLikeXml(player, "Side", "gun_laser")))
                 return true;
 
             // The combo mesh counts when it has an enabled, active LineRenderer or bright laser
@@ -618,18 +618,18 @@ namespace ItemWearSystem
             // ignored.
             if (GetGunFlashlightMod(gun) == null) return false;
 
-            if (IsTransformOrChildrenVisuallyActive(FindTransformLikeXml(player, "#HeldItemRoot", "flashlight_lightSource")))
+            if (IsTransformVisuallyActive(FindTransformLikeXml(player, "#HeldItemRoot", "flashlight_lightSource")))
                 return true;
             for (int fi = 0; fi < ThirdPartyGunFlashlightTransformPaths.Length; fi++)
             {
-                if (IsTransformOrChildrenVisuallyActive(FindTransformLikeXml(player, "#HeldItemRoot", ThirdPartyGunFlashlightTransformPaths[fi])))
+                if (IsTransformVisuallyActive(FindTransformLikeXml(player, "#HeldItemRoot", ThirdPartyGunFlashlightTransformPaths[fi])))
                     return true;
             }
-            if (IsTransformOrChildrenVisuallyActive(FindTransformLikeXml(player, "Side", "lightSource")))
+            if (IsTransformVisuallyActive(FindTransformLikeXml(player, "Side", "lightSource")))
                 return true;
             // The same lightSource name is tried under Side first and then under the held item
             // root.
-            if (IsTransformOrChildrenVisuallyActive(FindTransformLikeXml(player, "#HeldItemRoot", "lightSource")))
+            if (IsTransformVisuallyActive(FindTransformLikeXml(player, "#HeldItemRoot", "lightSource")))
                 return true;
 
             Transform comboRoot = FindTransformLikeXml(player, "#HeldItemRoot", ThirdPartyFlashlightLaserComboMeshName);

@@ -23,7 +23,7 @@ public static partial class HandheldLightDurabilityPatch
     /// Only the transform's own object is checked; activeInHierarchy is false whenever any ancestor
     /// is inactive, and a null transform counts as not active.
     /// </summary>
-    static bool IsTransformOrChildrenVisuallyActive(Transform t)
+    static bool IsTransformVisuallyActive(Transform t)
     {
         if (t == null || t.gameObject == null)
             return false;
@@ -890,13 +890,13 @@ public static partial class HandheldLightDurabilityPatch
                 p.gameObject.SetActive(false);
             }
         }
-        Light[] lsd = t.GetComponentsInChildren<Light>(includeInactive: true);
-        if (lsd != null)
+        Light[] lights = t.GetComponentsInChildren<Light>(includeInactive: true);
+        if (lights != null)
         {
-            for (int i = 0; i < lsd.Length; i++)
+            for (int i = 0; i < lights.Length; i++)
             {
-                if (lsd[i] != null)
-                    lsd[i].enabled = false;
+                if (lights[i] != null)
+                    lights[i].enabled = false;
             }
         }
         t.gameObject.SetActive(false);
@@ -910,11 +910,11 @@ public static partial class HandheldLightDurabilityPatch
         // stop.
         if (t == null)
             return;
-        Light[] lsd = t.GetComponentsInChildren<Light>(includeInactive: true);
-        if (lsd != null)
-            for (int i = 0; i < lsd.Length; i++)
-                if (lsd[i] != null)
-                    lsd[i].enabled = false;
+        Light[] lights = t.GetComponentsInChildren<Light>(includeInactive: true);
+        if (lights != null)
+            for (int i = 0; i < lights.Length; i++)
+                if (lights[i] != null)
+                    lights[i].enabled = false;
         ParticleSystem[] psArr = t.GetComponentsInChildren<ParticleSystem>(includeInactive: true);
         if (psArr != null)
         {

@@ -578,9 +578,9 @@ namespace ItemWearSystem
 
                 if (name.IndexOf("candle", StringComparison.OrdinalIgnoreCase) >= 0)
                     return LightDrainKind.Candle;
-                if (TryGetItemPropertyString(ic, "DisplayType", out string dtVal2)
-                    && !string.IsNullOrEmpty(dtVal2)
-                    && dtVal2.IndexOf("candle", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (TryGetItemPropertyString(ic, "DisplayType", out string displayType)
+                    && !string.IsNullOrEmpty(displayType)
+                    && displayType.IndexOf("candle", StringComparison.OrdinalIgnoreCase) >= 0)
                     return LightDrainKind.Candle;
                 if (name.IndexOf("torch", StringComparison.OrdinalIgnoreCase) >= 0)
                     return LightDrainKind.Torch;

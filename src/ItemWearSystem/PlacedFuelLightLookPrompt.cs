@@ -410,8 +410,8 @@ namespace ItemWearSystem
                     return string.Format(CultureInfo.InvariantCulture, fmt, emptyLabel, requiredFuelName);
                 }
 
-                string fmtAlt2 = LocOr("placedFuelLightFuelEmpty", "Fuel {0}, refill with (E).");
-                return string.Format(CultureInfo.InvariantCulture, fmtAlt2, emptyLabel);
+                string fmtEmpty = LocOr("placedFuelLightFuelEmpty", "Fuel {0}, refill with (E).");
+                return string.Format(CultureInfo.InvariantCulture, fmtEmpty, emptyLabel);
             }
 
             // The prompt rounds to the nearest percent, while MarkBurnProgress rounds up; 0.742
