@@ -60,7 +60,7 @@ public static partial class HandheldLightDurabilityPatch
         return GameUtils.FindDeepChild(parent, transformPath);
     }
 
-    /// <summary>amount 为正时增加目标的 UseTimes（上限为最大使用次数），并提交手持栏。</summary>
+    /// <summary>Adds a positive amount to the target's UseTimes (capped at its max uses) and commits the held stack.</summary>
     static void ApplyDurabilityDrain(EntityPlayer player, Inventory inv, ItemStack holdingStack, float amount, ItemValue explicitTarget)
     {
         // A non-positive amount returns at once, so this path only ever adds wear and never
@@ -104,7 +104,7 @@ public static partial class HandheldLightDurabilityPatch
         CommitHoldingStackLight(player, inv, holdingStack, fill);
     }
 
-    /// <summary>fill&gt;0 且与上次通知的比例变化 &lt; ToolbeltNotifyBarStep 时，只更新 physicalItemValue，不 OnToolbeltChangedInternal。</summary>
+    /// <summary>When fill &gt; 0 and the fill changed by less than ToolbeltNotifyBarStep since the last notice, only physicalItemValue is updated, without OnToolbeltChangedInternal.</summary>
     static void CommitHoldingStackLight(EntityPlayer player, Inventory inv, ItemStack holdingStack, float fill)
     {
         // While holding data still points at this same stack, only a clone of the item value is
@@ -128,7 +128,7 @@ public static partial class HandheldLightDurabilityPatch
         inv.CallOnToolbeltChangedInternal();
     }
 
-    /// <summary>SetItem 后 Reequip 刷新手持表观，再 OnToolbeltChangedInternal。</summary>
+    /// <summary>After SetItem, Reequip refreshes the held model, then OnToolbeltChangedInternal runs.</summary>
     static void CommitHoldingStack(Inventory inv, ItemStack holdingStack)
     {
         // Unlike CommitHoldingStackLight, this always writes the slot and re-equips, so the held
@@ -138,7 +138,7 @@ public static partial class HandheldLightDurabilityPatch
         inv.CallOnToolbeltChangedInternal();
     }
 
-    /// <summary>不在切换中时卸下当前装备并 Reconcile，把手持物重新挂上。</summary>
+    /// <summary>Unless a switch is under way, unequips the current item and reconciles, which attaches the held item again.</summary>
     static void ReequipHeld(Inventory inv)
     {
         // Nothing happens during an item switch. Otherwise the current equip is removed and
@@ -251,11 +251,11 @@ public static partial class HandheldLightDurabilityPatch
                     ScheduleCandleHeldAttachmentRefresh(player);
                 if (LightMechanicalFault.IsMechanicallyFaulted(durabilityTarget))
                     return false;
-                return true; // 燃料已扣除
+                return true; // fuel taken
             }
         }
 
-        return false; // 无燃料可用
+        return false; // no fuel available
     }
 
     /// <summary>
@@ -268,7 +268,7 @@ public static partial class HandheldLightDurabilityPatch
         else       iv.UseTimes = value;
     }
 
-    /// <summary>UseTimes 常落在持灯的子 ItemValue（modifications），不在 heldRoot 上。按实例或 type 写回 heldRoot.modifications。quiet=true 写 .useTimes（raw）。</summary>
+    /// <summary>UseTimes often lives on a child ItemValue of the held light (its modifications), not on heldRoot; it is written back into heldRoot.modifications by instance or by type. quiet=true writes .useTimes (raw).</summary>
     static bool TrySetUseTimesOnHeldLightTarget(ItemValue heldRoot, ItemValue durabilityTarget, float newUseTimes, bool quiet = false)
     {
         // Matching runs in this order: the same instance, the same type as the root, the same
@@ -324,7 +324,7 @@ public static partial class HandheldLightDurabilityPatch
         return false;
     }
 
-    /// <summary>XML <c>lightFuelAmount</c>（兼容旧名 <c>light_fuel_amnt</c>）：单个整数，或逗号分隔与 <c>fuelItems</c> 同序的每项消耗量。无效或未设置时不改动。多项时写入 <see cref="LightDrainProfile.FuelAmountsPerRefill"/> 并把 <see cref="LightDrainProfile.FuelAmountPerRefill"/> 设为首项（摘要/调试）。</summary>
+    /// <summary>The <c>LightFuelAmount</c> property: one whole number, or a comma-separated amount per fuel in the order of <c>LightFuelItems</c>. Invalid or unset text changes nothing. Several entries go to <see cref="LightDrainProfile.FuelAmountsPerRefill"/>, and <see cref="LightDrainProfile.FuelAmountPerRefill"/> is set to the first (for summaries and debugging).</summary>
     static void TryApplyLightFuelAmountProperty(LightDrainProfile p, string fuelAmtRaw)
     {
         // Example: "2,1" gives [2,1], so per-refill is 2 with per-fuel amounts aligned; "0,3"
@@ -442,7 +442,7 @@ public static partial class HandheldLightDurabilityPatch
         return true;
     }
 
-    /// <summary>燃料叠包是否仍有电量：UseTimes 未达满 uses；无 uses 上限时视为有。</summary>
+    /// <summary>Whether a fuel stack still has charge: UseTimes below its max uses; with no max uses it counts as charged.</summary>
     static bool StackHasPlacedRefuelCharge(ItemValue iv)
     {
         // Example: with a cap of 10, UseTimes 10 has no charge and 9.5 still has charge.
@@ -549,7 +549,7 @@ public static partial class HandheldLightDurabilityPatch
         return true;
     }
 
-    /// <summary>命中后返回所用燃料名，以及首枚被消耗燃料的磨损比例与品质。</summary>
+    /// <summary>On success, gives the fuel name used and the wear fraction and quality of the first fuel unit consumed.</summary>
     internal static bool TryConsumeFuelItemsForBlock(
         EntityPlayer player,
         BlockValue blockValue,
@@ -709,7 +709,7 @@ public static partial class HandheldLightDurabilityPatch
         for (int hi = 0; hi < hints.Length; hi++)
             AppendUniqueFlameName(dst, hints[hi]);
 
-        // 再加入目标与手持根 ItemClass 上 LightSource / ActivateObject 配置的路径
+        // Then add the paths that LightSource / ActivateObject configure on the target's and the held root's ItemClass
         ItemClass targetClass = flameTarget.ItemClass;
         if (targetClass?.Properties != null)
         {
@@ -742,8 +742,8 @@ public static partial class HandheldLightDurabilityPatch
     }
 
     /// <summary>
-    /// 先按路径 FindDeepChild；找不到时，仅对含 candle 的名称在 heldRoot 子树中按名称子串匹配（取最浅的命中）。
-    /// 结果按 heldRoot + hint 缓存，失效时丢弃。
+    /// FindDeepChild by path first; when that finds nothing, only names containing candle are matched as a name substring in the heldRoot subtree (the shallowest hit wins).
+    /// Results are cached by heldRoot + hint and dropped once stale.
     /// </summary>
     internal static Transform FindFlameSubTransform(Transform heldRoot, string hint)
     {
@@ -774,7 +774,7 @@ public static partial class HandheldLightDurabilityPatch
         string name = s >= 0 ? h.Substring(s + 1) : h;
         if (string.IsNullOrEmpty(name))
             return null;
-        // 非蜡烛名称不做名称子串兜底
+        // Names without candle get no substring fallback
         if (name.IndexOf("candle", StringComparison.OrdinalIgnoreCase) < 0 &&
             !string.Equals(name, CandleFirstPersonParticleName, StringComparison.OrdinalIgnoreCase))
             return null;
@@ -811,7 +811,7 @@ public static partial class HandheldLightDurabilityPatch
         return c;
     }
 
-    /// <summary>删除 heldRoot 下名称含 p_candle_firstperson 或 candle_firstperson（不分大小写）的所有物体。</summary>
+    /// <summary>Destroys every object under heldRoot whose name contains p_candle_firstperson or candle_firstperson (any case).</summary>
     internal static void DestroyHeldCandleFirstPersonParticleRoots(Transform heldRoot)
     {
         if (heldRoot == null)
@@ -833,7 +833,7 @@ public static partial class HandheldLightDurabilityPatch
 
         if (fps == null || fps.Count == 0)
             return;
-        // 先删深层再删浅层
+        // Deeper objects are destroyed before shallower ones
         fps.Sort((a, b) => TransformDepthUnder(b, heldRoot).CompareTo(TransformDepthUnder(a, heldRoot)));
         for (int i = 0; i < fps.Count; i++)
         {
@@ -846,7 +846,7 @@ public static partial class HandheldLightDurabilityPatch
         }
     }
 
-    /// <summary>蜡烛空源时，把整颗手持树下所有 <c>Light</c> 显式关掉。</summary>
+    /// <summary>For an empty candle, explicitly switches off every <c>Light</c> in the whole held tree.</summary>
     internal static void DisableAllLightsUnderHeldForEmptyCandle(Transform heldRoot)
     {
         if (heldRoot == null)
@@ -864,7 +864,7 @@ public static partial class HandheldLightDurabilityPatch
     }
 
     /// <summary>
-    /// 关掉火焰视觉子树：粒子停止并清空、关光，最后 SetActive(false)。
+    /// Switches off a flame visual subtree: particles stopped and cleared, lights off, then SetActive(false).
     /// </summary>
     internal static void DisableFlameVisualRoot(Transform t)
     {
@@ -902,7 +902,7 @@ public static partial class HandheldLightDurabilityPatch
         t.gameObject.SetActive(false);
     }
 
-    /// <summary>只关点光+粒子，**不** SetActive(false) 整树。</summary>
+    /// <summary>Switches off only lights and particles, **without** SetActive(false) on the tree.</summary>
     internal static void DisableFlameVisualEffectsOnly(Transform t)
     {
         // Unlike DisableFlameVisualRoot, this also runs on inactive subtrees and leaves every

@@ -93,7 +93,7 @@ namespace ItemWearSystem
             /// as 600.
             /// </summary>
             internal int MaxUseTimes;
-            /// <summary>Tier espelhada do stack no placement; 0 = sem override (fallback leitura do stack).</summary>
+            /// <summary>Quality tier mirrored from the stack at placement; 0 = no override (falls back to reading the stack).</summary>
             internal int PlacedQuality;
         }
 
@@ -177,7 +177,7 @@ namespace ItemWearSystem
             return world.GetTileEntity(worldPos) as TileEntityPlacedFuelLight;
         }
 
-        /// <summary>Lanterna pode ter TE na âncora enquanto o bloco guarda só metadados do filho.</summary>
+        /// <summary>A lantern may keep its TE at the anchor while the block only holds the child's metadata.</summary>
         internal static TileEntityPlacedFuelLight GetTeOrParent(Vector3i blockPos, BlockValue blockValue)
         {
             var te = GetTe(blockPos);
@@ -232,7 +232,7 @@ namespace ItemWearSystem
             return te;
         }
 
-        /// <summary>Opcional: registrar metadata vindos do item no momento do placement.</summary>
+        /// <summary>Optional: records metadata taken from the item at placement.</summary>
         internal static void TrackPlacedBlock(
             Vector3i position,
             BlockValue bv,
@@ -283,7 +283,7 @@ namespace ItemWearSystem
             MarkEmptyDarkCell(position, empty: false);
         }
 
-        /// <summary>Captura wear da TE antes de remover o bloco (pickup).</summary>
+        /// <summary>Captures the TE's wear before the block is removed (pickup).</summary>
         internal static void StashWearFromTeAt(Vector3i position)
         {
             // Does nothing when the cell has no tile entity, so an earlier stash at the same
@@ -450,7 +450,7 @@ namespace ItemWearSystem
             }
         }
 
-        /// <summary>Tocha/vela: downgrade para bloco âncora unlit (coluna) ou air (vela).</summary>
+        /// <summary>Torch/candle: downgrade to the unlit anchor block (column) or to air (candle).</summary>
         internal static void ExtinguishExhaustedTorchOrCandle(World world, Vector3i pos, BlockValue current)
         {
             // Picks the replacement block: candles become air, stick-style torches become the
